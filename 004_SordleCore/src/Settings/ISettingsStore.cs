@@ -1,0 +1,13 @@
+namespace Sordle.Core.Settings;
+
+/// <summary>
+/// Stores app settings as string key and value pairs.
+/// </summary>
+public interface ISettingsStore
+{
+    Task<string?> GetAsync(string key, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// A null value is stored as null rather than removing the key.
+    /// </summary>
+    Task SetAsync(string key, string? value, CancellationToken cancellationToken = default);
+}
