@@ -59,6 +59,14 @@ public sealed class ContentRatings
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>Limits a query to the allowed ratings: ratings not allowed drop out, and a query
+    /// left with none asks for the whole allowed set.</summary>
+    public static void Apply(MangaDex.MangaQuery query, IReadOnlyList<string> allowed)
+    {
+        query.ContentRatings.RemoveAll(r => !allowed.Contains(r));
+        if (query.ContentRatings.Count == 0) query.ContentRatings.AddRange(allowed);
+    }
+
     private static IReadOnlyList<string> Normalize(IEnumerable<string> ratings)
     {
         // Trimming and lower-casing first lets stored text with spaces or capitals still match

@@ -101,7 +101,7 @@ public sealed class CachedMangaDexService
 
         // Incremental feed: skip chapters we've already seen.
         var since = forceRefresh ? null : cached?.LastCheckedAt?.UtcDateTime;
-        var feed = await _client.GetChapterFeedAsync(mangaId, updatedSince: since, cancellationToken: cancellationToken);
+        var feed = await _client.GetChapterFeedAsync(mangaId, publishedSince: since, cancellationToken: cancellationToken);
         // Throws if the feed repeats a chapter id.
         var feedById = feed.ToDictionary(c => c.Id);
         var feedByNumber = feed.Where(c => !string.IsNullOrWhiteSpace(c.Attributes?.Chapter))
@@ -151,7 +151,7 @@ public sealed class CachedMangaDexService
         // Always rewrite the series (even with zero chapters) so LastCheckedAt
         // advances and we don't refetch within the TTL window.
         var series = await _chapterCache.SaveChaptersAsync(
-            MediaSource.MangaDex, mangaId, title, fresh, DateTimeOffset.UtcNow, replaceMissing: true, cancellationToken);
+            MediaSource.MangaDex, mangaId, title, fresh, DateTimeOffset.UtcNow, replace: true, cancellationToken);
 
         // Read back from the store rather than returning the projection, so the caller sees the
         // persisted rows including store-assigned ids.

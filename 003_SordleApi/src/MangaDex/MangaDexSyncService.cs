@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Threading.Channels;
 using Sordle.Api.MangaDex.Models;
-using Sordle.Api.Mangas.Models;
 using Sordle.Core.Caching;
 using Sordle.Core.Lists;
 using Sordle.Core.Models;

@@ -1,5 +1,12 @@
 namespace Sordle.Api.MangaDex;
 
+/// <summary>How several tags combine; And is the API's default.</summary>
+public enum TagsMode
+{
+    And,
+    Or,
+}
+
 /// <summary>
 /// Search parameters for MangaDex's /manga endpoint.
 /// </summary>
