@@ -90,8 +90,10 @@ public sealed class UpdateService
 
         if (!string.IsNullOrWhiteSpace(info.Sha256))
         {
-            await using var file = File.OpenRead(dest);
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(file, ct));
+            string hash;
+            // Closed before the check: Windows cannot delete a file that is still open.
+            await using (var file = File.OpenRead(dest))
+                hash = Convert.ToHexString(await SHA256.HashDataAsync(file, ct));
             if (!hash.Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(dest);
