@@ -99,12 +99,11 @@ public sealed class LibraryBackup(IListStore lists, IProgressStore progress)
             // The list just created is added to existingLists so a second imported list with the
             // same kind and name, in any case, merges into it rather than creating another.
             var target = existingLists.FirstOrDefault(l =>
-                l.Kind == imported.Kind && string.Equals(l.Name, imported.Name, StringComparison.OrdinalIgnoreCase));
+                l.Kind == imported.Kind && string.Equals(l.Name, imported.Name.Trim(), StringComparison.OrdinalIgnoreCase));
 
             if (target is null)
             {
-                // The lookup compares the untrimmed name while creation trims it, so a name with
-                // surrounding spaces finds no match and a new list is made.
+                // The lookup compares the trimmed name, as creation stores it.
                 target = await lists.CreateListAsync(imported.Name.Trim(), imported.Kind, cancellationToken);
                 existingLists.Add(target);
                 listsCreated++;
