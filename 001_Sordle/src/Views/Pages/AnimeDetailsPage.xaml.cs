@@ -159,7 +159,7 @@ public partial class AnimeDetailsPage : Page
 
     private async Task LoadProgressAsync(AniMedia media)
     {
-        TitleProgress? progress = await _progressStore.GetAsync(MediaSource.AniListAnime, media.Id.ToString());
+        TitleProgress? progress = await _progressStore.GetAsync(MediaSource.AniList, media.Id.ToString());
         if (!ReferenceEquals(_media, media))
         {
             return;
@@ -184,8 +184,8 @@ public partial class AnimeDetailsPage : Page
         int? total = int.TryParse(TotalBox.Text, out int t) ? t : null;
 
         // Both values are saved every time either box loses focus, even if nothing changed.
-        await _progressStore.SetChaptersReadAsync(MediaSource.AniListAnime, _media.Id.ToString(), read);
-        await _progressStore.SetTotalChaptersAsync(MediaSource.AniListAnime, _media.Id.ToString(), total);
+        await _progressStore.SetChaptersReadAsync(MediaSource.AniList, _media.Id.ToString(), read);
+        await _progressStore.SetTotalChaptersAsync(MediaSource.AniList, _media.Id.ToString(), total);
     }
 
     private async void AddToList_Click(object sender, RoutedEventArgs e)
@@ -210,7 +210,7 @@ public partial class AnimeDetailsPage : Page
     /// </summary>
     private bool AlreadyContains(UserList list) =>
         _media is not null &&
-        list.Entries.Any(x => x.Source == MediaSource.AniListAnime && x.SourceId == _media.Id.ToString());
+        list.Entries.Any(x => x.Source == MediaSource.AniList && x.SourceId == _media.Id.ToString());
 
     private async void CommitAdd_Click(object sender, RoutedEventArgs e)
     {
@@ -252,7 +252,7 @@ public partial class AnimeDetailsPage : Page
     private Task<bool> AddToListAsync(UserList list) =>
         _listStore.AddEntryAsync(
             list.Id,
-            MediaSource.AniListAnime,
+            MediaSource.AniList,
             _media!.Id.ToString(),
             _media.DisplayTitle,
             _media.CoverUrl);

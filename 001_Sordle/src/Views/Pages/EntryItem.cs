@@ -11,14 +11,14 @@ public sealed class EntryItem(UserListEntry entry, TitleProgress? progress) : IN
     public UserListEntry Entry { get; } = entry;
     public string Title => Entry.Title;
     /// <summary>
-    /// MangaDex builds the 256-pixel thumbnail address only when a file name exists; MangaUpdates
+    /// MangaDex builds the 256-pixel thumbnail address only when a file name exists; AniList
     /// stores the full address in CoverFileName, so it passes through unchanged.
     /// </summary>
     public string? CoverUrl { get; } = entry.Source switch
     {
         MediaSource.MangaDex when entry.CoverFileName != null
             => $"https://uploads.mangadex.org/covers/{entry.SourceId}/{entry.CoverFileName}.256.jpg",
-        MediaSource.MangaUpdates => entry.CoverFileName,
+        MediaSource.AniList => entry.CoverFileName,
         _ => null
     };
 

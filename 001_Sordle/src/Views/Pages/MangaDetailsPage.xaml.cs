@@ -655,9 +655,9 @@ public partial class MangaDetailsPage : Page
         string text;
         string? action = null;
         RoutedEventHandler? onAction = null;
-        // Sources with a chapters feed always show a link action, whatever their loading or
-        // availability state.
-        if (source.Capabilities.HasFlag(SourceCapabilities.ChaptersFeed))
+        // Sources whose pages open in the browser always show a link action, whatever their
+        // loading or availability state.
+        if (source.Capabilities.HasFlag(SourceCapabilities.LinkOut))
         {
             text = source.DisplayName;
             var bound = link?.SourceUrl;
@@ -690,7 +690,7 @@ public partial class MangaDetailsPage : Page
                     : source.DisplayName + " ✓ nothing missing";
                 action = "Change…"; onAction = (_, _) => OpenLinkDialog(source, pasteOnly: false);
                 break;
-            case SourceLinkStatus.NeedsReview:
+            case SourceLinkStatus.NeedsPick:
                 text = source.DisplayName + ": pick a match"; action = "Link…";
                 onAction = (_, _) => OpenLinkDialog(source, pasteOnly: false);
                 break;

@@ -143,7 +143,7 @@ public partial class MangaReaderPage : Page
     /// <summary>Per-media mode if set, else the admin's default (falling back to paged).</summary>
     private async Task<ReaderMode> ResolveModeAsync()
     {
-        var media = await _progressStore.GetAsync(MediaSource.Manga, _mangaId);
+        var media = await _progressStore.GetAsync(MediaSource.MangaDex, _mangaId);
         if (media?.ReaderMode is { } stored)
         {
             return stored;
@@ -486,13 +486,13 @@ public partial class MangaReaderPage : Page
             return;
         }
 
-        var progress = await _progressStore.GetAsync(MediaSource.Manga, _mangaId);
+        var progress = await _progressStore.GetAsync(MediaSource.MangaDex, _mangaId);
         double read = progress?.ChaptersRead ?? 0;
         // Forward-only. If 12 chapters are stored, reading chapter 10 writes nothing, while
         // reading chapter 12.5 writes 12.5.
         if (current > read)
         {
-            await _progressStore.SetChaptersReadAsync(MediaSource.Manga, _mangaId, current);
+            await _progressStore.SetChaptersReadAsync(MediaSource.MangaDex, _mangaId, current);
         }
     }
 
@@ -547,7 +547,7 @@ public partial class MangaReaderPage : Page
         // vertical mode, LoadAllAsync refills pages the paged window released.
         RenderCurrent(_loadGeneration);
         Focus(); // hand keys back to the page, not the (pointer-focusable) toggle button
-        await _progressStore.SetReaderModeAsync(MediaSource.Manga, _mangaId, _mode);
+        await _progressStore.SetReaderModeAsync(MediaSource.MangaDex, _mangaId, _mode);
     }
 
     /// <summary>Paged mode's page row and single-page host show only in paged mode; the

@@ -129,7 +129,7 @@ public partial class SettingsPage : Page
             IMangaSource? source = _registry.Get(setting.Key);
 
             string label = source?.DisplayName ?? setting.Key;
-            if (source is not null && source.Capabilities.HasFlag(SourceCapabilities.OpensInBrowser))
+            if (source is not null && source.Capabilities.HasFlag(SourceCapabilities.LinkOut))
                 label += "  (opens in the browser)";
 
             var row = new Grid { Margin = new Thickness(0, 3, 0, 3) };
