@@ -1,0 +1,45 @@
+using Sordle.Api;
+using Sordle.Api.MangaDex;
+using Sordle.Api.Sources;
+using Sordle.Api.Sources.Toonily;
+using Sordle.Core.Caching;
+using Sordle.Core.Settings;
+using Sordle.Core.Sources;
+using Sordle.Tests.Support;
+
+namespace Sordle.Tests;
+
+public class SourceToonilyTests(StubServerFixture stub) : IClassFixture<StubServerFixture>
+{
+    [Fact]
+    public void TryParseMangaUrl_takes_a_title_url_and_refuses_another_sites()
+    {
+        var toonily = new ToonilySource(stub.BaseUrl + "/toonily", TimeSpan.Zero);
+
+        Assert.True(toonily.TryParseMangaUrl(stub.BaseUrl + "/toonily/webtoon/the-boxer/", out var id));
+        Assert.Equal("the-boxer", id);
+        Assert.False(toonily.TryParseMangaUrl("https://elsewhere.example/toonily/webtoon/the-boxer/", out _));
+    }
+
+    [Fact]
+    public async Task A_toonily_chapters_pages_come_through_the_router_with_headers_and_download()
+    {
+        using var db = new TestDatabase();
+        var settings = db.Get<ISettingsStore>();
+        var options = new MangaDexOptions { BaseUrl = stub.BaseUrl };
+        var client = new MangaDexClient(new HttpClient(
+            new RateLimitingHandler(options.UserAgent, options.MinRequestInterval) { InnerHandler = new HttpClientHandler() }), options);
+        var mangaDex = new CachedMangaDexService(new MangaDexBrowser(client), client,
+            db.Get<IResponseCache>(), db.Get<IChapterCacheStore>(), new ContentRatings(settings));
+        var toonily = new ToonilySource(stub.BaseUrl + "/toonily", TimeSpan.Zero);
+        var router = new SourcePageRouter(new MangaDexPageSource(mangaDex, options), new SourceRegistry([toonily], settings));
+
+        var chapter = (await toonily.GetChaptersAsync("solo-leveling")).Single(c => c.Number == 3.5);
+        var pages = await router.GetPagesAsync(new ChapterRef(SourceKeys.Toonily, chapter.SourceChapterId, chapter.Url));
+
+        var page = Assert.Single(pages);
+        Assert.Equal(stub.BaseUrl + "/toonily/", page.Headers!["Referer"]);
+        var bytes = await router.GetPageBytesAsync(page);
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, bytes[..4]);
+    }
+}
