@@ -6,9 +6,12 @@ using Sordle.Account;
 using Sordle.Api;
 using Sordle.Api.AniList;
 using Sordle.Api.MangaDex;
+using Sordle.Api.Sources;
+using Sordle.Api.Sources.Toonily;
 using Sordle.Core.Caching;
 using Sordle.Core.Lists;
 using Sordle.Core.Progress;
+using Sordle.Core.Sources;
 using Sordle.Data;
 using Sordle.Diagnostics;
 using Sordle.Downloads;
@@ -97,6 +100,13 @@ public partial class App : Application
             sp.GetRequiredService<IChapterCacheStore>(), sp.GetRequiredService<CachedMangaDexService>()));
         services.AddSingleton<IProgressStore>(sp => new SyncingProgressStore(
             sp.GetRequiredService<ProgressStore>(), sp.GetRequiredService<MangaDexSyncService>()));
+
+        // Other sites fill the chapters MangaDex lacks; the router hands every chapter's pages to
+        // the source it came from.
+        services.AddSingleton<IMangaSource>(_ => new ToonilySource(configuration["Sources:Toonily:BaseUrl"]));
+        services.AddSingleton<SourceRegistry>();
+        services.AddSingleton<ChapterGapFiller>();
+        services.AddSingleton<IChapterPageSource, SourcePageRouter>();
 
         services.AddSingleton<ChapterDownloader>();
         services.AddSingleton<LibraryBackup>();
