@@ -11,7 +11,8 @@ public static class NavigationHelper
     public static NavigationView? FindNavigationView(DependencyObject element)
     {
         for (DependencyObject? current = element; current is not null;
-             current = VisualTreeHelper.GetParent(current) ?? LogicalTreeHelper.GetParent(current))
+             current = (current is Visual ? VisualTreeHelper.GetParent(current) : null)
+                       ?? LogicalTreeHelper.GetParent(current))
         {
             if (current is NavigationView navigationView)
                 return navigationView;
