@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Sordle.Api;
 using Sordle.Api.MangaDex;
+using Sordle.Core.Progress;
+using Sordle.Data;
 
 namespace Sordle.Tests.Support;
 
@@ -43,6 +45,11 @@ public static class MangaDexServices
         services.AddSingleton<ContentRatings>();
         services.AddSingleton<CachedMangaDexService>();
         services.AddSingleton<MangaDexPageSource>();
+        // The sync service writes to the database store; everyone else writes through it.
+        services.AddSingleton<ProgressStore>();
+        services.AddSingleton(sp => ActivatorUtilities.CreateInstance<MangaDexSyncService>(sp, sp.GetRequiredService<ProgressStore>()));
+        services.AddSingleton<IProgressStore>(sp =>
+            new SyncingProgressStore(sp.GetRequiredService<ProgressStore>(), sp.GetRequiredService<MangaDexSyncService>()));
         return services;
     }
 }
