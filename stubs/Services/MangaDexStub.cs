@@ -1,6 +1,6 @@
 // Stand-in for the MangaDex API's catalogue calls: title search with its filters, order and paging,
-// the tag list, a title's details, its chapter aggregate and feed, the at-home server lookup and
-// the page images. Every answer is computed from data/mangadex.json and the request.
+// the tag list, a title's details, its chapter aggregate and feed, the at-home server lookup,
+// the page images and the image-load report. Every answer is computed from data/mangadex.json and the request.
 using System.Globalization;
 
 namespace Sordle.Stubs;
@@ -44,6 +44,9 @@ public static class MangaDexStub
             md.Chapters.Any(c => c.Hash == hash && c.Pages.Contains(file))
                 ? Results.Bytes(BlankPng.Bytes, "image/png")
                 : Results.NotFound());
+
+        // MangaDex@Home's image-load report (MangaDex:ReportUrl): samples are acknowledged only.
+        app.MapPost("/report", () => Results.Ok(new { result = "ok" }));
     }
 
     /// <summary>Feed rules shared with the followed-titles feed: languages, publishAtSince,

@@ -14,6 +14,11 @@ public sealed class MangaDexOptions
     public TimeSpan MinRequestInterval { get; set; } = TimeSpan.FromMilliseconds(250);
 
     /// <summary>
+    /// Where image-load reports go; null sends them to MangaDex@Home's report endpoint.
+    /// </summary>
+    public string? ReportUrl { get; set; }
+
+    /// <summary>
     /// Left null for anonymous use; authenticated endpoints then throw.
     /// </summary>
     public MangaDexCredentials? Credentials { get; set; }

@@ -17,10 +17,12 @@ public sealed class MangaDexPageSource : IChapterPageSource
     // at-home has its own strict quota; space our calls
     private static readonly TimeSpan AtHomeSpacing = TimeSpan.FromSeconds(1.5);
     private static readonly Uri ReportUrl = new("https://api.mangadex.network/report");
+    private readonly Uri _reportUrl;
 
     public MangaDexPageSource(CachedMangaDexService mangaDex, MangaDexOptions options)
     {
         _mangaDex = mangaDex;
+        _reportUrl = options.ReportUrl is { } reportUrl ? new Uri(reportUrl) : ReportUrl;
         _images.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", options.UserAgent);
     }
 
@@ -93,7 +95,7 @@ public sealed class MangaDexPageSource : IChapterPageSource
         {
             // Sent with the image client's User-Agent and 30 s timeout, without the caller's
             // token.
-            using var _ = await _images.PostAsJsonAsync(ReportUrl, payload);
+            using var _ = await _images.PostAsJsonAsync(_reportUrl, payload);
         }
         catch { } // telemetry must never affect reading
     }

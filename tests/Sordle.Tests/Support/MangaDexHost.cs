@@ -9,13 +9,13 @@ namespace Sordle.Tests.Support;
 /// <summary>
 /// The MangaDex services over a temp database, composed the way the app composes them
 /// (DESIGN §4) and pointed at the stand-in at <c>baseUrl</c> (token requests to
-/// <c>{baseUrl}/auth/token</c>). Every request put on the wire is recorded in <see cref="Wire"/>.
+/// <c>{baseUrl}/auth/token</c>, image-load reports to <c>{baseUrl}/report</c>). Every request put on the wire is recorded in <see cref="Wire"/>.
 /// </summary>
 public sealed class MangaDexHost : IDisposable
 {
     public MangaDexHost(string baseUrl, MangaDexCredentials? credentials = null)
     {
-        Options = new MangaDexOptions { BaseUrl = baseUrl, AuthTokenUrl = baseUrl + "/auth/token", Credentials = credentials };
+        Options = new MangaDexOptions { BaseUrl = baseUrl, AuthTokenUrl = baseUrl + "/auth/token", ReportUrl = baseUrl + "/report", Credentials = credentials };
         Database.Services.AddMangaDex(Options, Wire);
     }
 
