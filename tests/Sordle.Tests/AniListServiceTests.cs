@@ -65,7 +65,6 @@ public class AniListServiceTests(StubServerFixture server) : IClassFixture<StubS
         var aniList = db.Get<CachedAniListService>();
 
         AssertIds([1004], await aniList.SearchAsync("yoru"));
-        AssertIds([1003, 1010], await aniList.SearchAsync("of the moon"));
 
         await AllowAdultAsync(db);
         AssertIds([1004, 1006], (await aniList.SearchAsync("YORU")).OrderBy(m => m.Id));

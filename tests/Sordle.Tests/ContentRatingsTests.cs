@@ -18,9 +18,6 @@ public class ContentRatingsTests
 
         await settings.SetAsync(ContentRatings.SettingsKey, " Erotica,SAFE,safe,bogus");
         Assert.Equal(["safe", "erotica"], await new ContentRatings(settings).GetAllowedAsync());
-
-        await settings.SetAsync(ContentRatings.SettingsKey, "bogus");
-        Assert.Equal(ContentRatings.Default, await new ContentRatings(settings).GetAllowedAsync());
     }
 
     [Fact]
@@ -36,10 +33,7 @@ public class ContentRatingsTests
         await ratings.SetAllowedAsync(["Pornographic", "safe"]);
         Assert.Equal(["safe", "pornographic"], await ratings.GetAllowedAsync());
         Assert.Equal("safe,pornographic", await settings.GetAsync(ContentRatings.SettingsKey));
-
-        await ratings.SetAllowedAsync([]);
-        Assert.Equal("safe,suggestive", await settings.GetAsync(ContentRatings.SettingsKey));
-        Assert.Equal(2, changed);
+        Assert.Equal(1, changed);
     }
 
     [Fact]

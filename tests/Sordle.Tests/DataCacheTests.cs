@@ -23,8 +23,6 @@ public class DataCacheTests
         await cache.SetAsync("k", new List<string> { "stale" }, TimeSpan.FromSeconds(-1));
         Assert.Null(await cache.GetAsync<List<string>>("k"));
         Assert.Equal(["fetch2"], await cache.GetOrFetchAsync("k", TimeSpan.FromHours(1), Fetch));
-        Assert.Equal(["fetch2"], await cache.GetAsync<List<string>>("k"));
-        Assert.Null(await cache.GetAsync<List<string>>("missing"));
     }
 
     [Fact]

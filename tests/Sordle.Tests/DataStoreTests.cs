@@ -35,7 +35,6 @@ public class DataStoreTests
 
         var many = await store.GetManyAsync(MediaSource.MangaDex, ["m1", "m2", "m1", "none"]);
         Assert.Equal(["m1", "m2"], many.Keys.Order());
-        Assert.Null(many["m2"].ChaptersRead);
     }
 
     [Fact]

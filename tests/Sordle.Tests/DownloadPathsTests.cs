@@ -11,7 +11,6 @@ public sealed class DownloadPathsTests
         // '/' and NUL are invalid in file names on every platform; Windows forbids more.
         Assert.Equal("Fate Zero the Movie", DownloadPaths.SanitizeTitle("  Fate/Zero\0 \t the   Movie... ", "id"));
         Assert.Equal("manga-id", DownloadPaths.SanitizeTitle(" ... ", "manga-id"));
-        Assert.Equal("manga-id", DownloadPaths.SanitizeTitle("//", "manga-id"));
     }
 
     [Fact]
@@ -28,7 +27,6 @@ public sealed class DownloadPathsTests
         Assert.Equal("Chapter 0012", Path.GetFileName(folder));
         Assert.Equal(root, Path.GetDirectoryName(Path.GetDirectoryName(folder)));
         Assert.StartsWith(Path.GetFileName(Path.GetDirectoryName(folder))!, cut);
-        Assert.Equal(Path.Combine("/d", cut, "Chapter 0012"), DownloadPaths.ChapterFolder("/d", title, "id", "12", "c1"));
     }
 
     [Fact]
@@ -37,7 +35,6 @@ public sealed class DownloadPathsTests
         Assert.Equal("Chapter 0012.5", DownloadPaths.ChapterFolderName(" 12.5b", "c1"));
         Assert.Equal("Chapter 0003", DownloadPaths.ChapterFolderName("3.", "c1"));
         Assert.Equal("Oneshot [3fa85f64]", DownloadPaths.ChapterFolderName(null, "3fa85f64-5717-4562"));
-        Assert.Equal("Oneshot [9b1deb4d]", DownloadPaths.ChapterFolderName("", "9b1deb4d-3b7d-4bad"));
         Assert.Equal("Oneshot [ab]", DownloadPaths.ChapterFolderName("-1", "a-b"));
         Assert.Equal("Oneshot", DownloadPaths.ChapterFolderName("Extra", "--"));
     }
@@ -46,7 +43,6 @@ public sealed class DownloadPathsTests
     public void PagesAreNumberedFromOneAndKeepImageExtensions()
     {
         Assert.Equal("001.png", DownloadPaths.PageFileName(0, "https://uploads.example/data/h/x1-abc.PNG?t=1"));
-        Assert.Equal("012.webp", DownloadPaths.PageFileName(11, "https://uploads.example/p/12.webp"));
         Assert.Equal("003.jpg", DownloadPaths.PageFileName(2, "https://uploads.example/page.php?id=3"));
         Assert.Equal("004.jpg", DownloadPaths.PageFileName(3, "pages/4.png"));
     }

@@ -65,7 +65,7 @@ public class GapFillerTests(StubServerFixture stub) : IClassFixture<StubServerFi
     }
 
     [Fact]
-    public async Task A_title_the_site_lacks_is_not_found_and_an_ignored_link_is_left_alone()
+    public async Task A_title_the_site_lacks_is_not_found_a_weak_match_needs_a_pick_and_an_ignored_link_is_left_alone()
     {
         using var db = new TestDatabase();
         var filler = await FillerAsync(db, stub.BaseUrl, enabled: true);
@@ -74,6 +74,11 @@ public class GapFillerTests(StubServerFixture stub) : IClassFixture<StubServerFi
         var missing = await filler.FillAsync("md-tower", ["Tower of God"], [], null, false);
         Assert.Empty(missing.Filled);
         Assert.Equal(SourceLinkStatus.NotFound, Assert.Single(await links.GetLinksAsync("md-tower")).Status);
+
+        // "Leveling" finds Solo Leveling, but not well enough to link it unasked.
+        Assert.Empty((await filler.FillAsync("md-weak", ["Leveling"], [], null, false)).Filled);
+        var weak = Assert.Single(await links.GetLinksAsync("md-weak"));
+        Assert.Equal((SourceLinkStatus.NeedsPick, null), (weak.Status, weak.SourceMangaId));
 
         await links.UpsertAsync(new SourceLink
         {

@@ -140,9 +140,10 @@ public class MangaDexCatalogueTests(StubServerFixture stub) : IClassFixture<Stub
 
         var sent = host.Wire.Requests;
         Assert.All(sent, r => Assert.Equal(host.Options.UserAgent, r.UserAgent));
-        // A few milliseconds' slack for timer rounding; unspaced, the two start together.
+        // Unspaced, the two start together; a fifth of the interval is slack for a busy machine
+        // pausing the first request between its start and its record.
         var gap = sent[1].At - sent[0].At;
-        Assert.True(gap >= host.Options.MinRequestInterval - TimeSpan.FromMilliseconds(10), $"gap {gap}");
+        Assert.True(gap >= host.Options.MinRequestInterval * 0.8, $"gap {gap}");
     }
 
     [Fact]

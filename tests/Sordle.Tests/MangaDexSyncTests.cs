@@ -65,19 +65,28 @@ public class MangaDexSyncTests(StubServerFixture stub) : IClassFixture<StubServe
     }
 
     [Fact]
-    public async Task AProgressWriteReachesTheReadMarkersAfterTheDebounceUpToThatChapter()
+    public async Task AProgressWriteAndSyncAllReachTheReadMarkersAfterTheDebounceUpToTheirChapter()
     {
         using var host = await SignedInAsync();
+        // On a list and further along locally than the account, which has no markers for it.
+        const string velvet = "aa000004-0000-4000-8000-000000000004";
+        var lists = host.Get<IListStore>();
+        var reading = (await lists.GetListsAsync()).Single(l => l.Name == "Reading" && l.Kind == MediaKind.Manga);
+        await lists.AddEntryAsync(reading.Id, MediaSource.MangaDex, velvet, "Velvet Letters", null);
+        await host.Get<ProgressStore>().SetChaptersReadAsync(MediaSource.MangaDex, velvet, 1);
 
         await host.Get<IProgressStore>().SetChaptersReadAsync(MediaSource.MangaDex, Courier, 3);
         Assert.Empty(host.Wire.Requests);
+        await host.Get<MangaDexSyncService>().SyncAllAsync();
 
+        // Until both pushes are answered, within a bound.
         var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!host.Wire.Requests.Any(r => r.Method == "POST" && r.Path == $"/manga/{Courier}/read") && DateTime.UtcNow < deadline)
+        while (host.Wire.Requests.Count(r => r.Method == "POST" && r.Path.EndsWith("/read") && r.Status != 0) < 2 && DateTime.UtcNow < deadline)
             await Task.Delay(100);
-        var marked = await host.Get<MangaDexClient>().GetReadMarkersAsync(Courier);
+        var client = host.Get<MangaDexClient>();
         Assert.Equal(["cd010001-0000-4000-8000-000000000001", "cd010001-0000-4000-8000-000000000004", "cd010001-0000-4000-8000-000000000005"],
-            marked.Order());
+            (await client.GetReadMarkersAsync(Courier)).Order());
+        Assert.Equal(["cd040001-0000-4000-8000-000000000001"], await client.GetReadMarkersAsync(velvet));
     }
 
     [Fact]

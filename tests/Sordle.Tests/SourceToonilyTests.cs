@@ -1,9 +1,6 @@
-using Sordle.Api;
-using Sordle.Api.MangaDex;
+using Microsoft.Extensions.DependencyInjection;
 using Sordle.Api.Sources;
 using Sordle.Api.Sources.Toonily;
-using Sordle.Core.Caching;
-using Sordle.Core.Settings;
 using Sordle.Core.Sources;
 using Sordle.Tests.Support;
 
@@ -24,15 +21,13 @@ public class SourceToonilyTests(StubServerFixture stub) : IClassFixture<StubServ
     [Fact]
     public async Task A_toonily_chapters_pages_come_through_the_router_with_headers_and_download()
     {
-        using var db = new TestDatabase();
-        var settings = db.Get<ISettingsStore>();
-        var options = new MangaDexOptions { BaseUrl = stub.BaseUrl };
-        var client = new MangaDexClient(new HttpClient(
-            new RateLimitingHandler(options.UserAgent, options.MinRequestInterval) { InnerHandler = new HttpClientHandler() }), options);
-        var mangaDex = new CachedMangaDexService(new MangaDexBrowser(client), client,
-            db.Get<IResponseCache>(), db.Get<IChapterCacheStore>(), new ContentRatings(settings));
+        // The router as the app registers it, over the MangaDex services and the registry.
+        using var host = new MangaDexHost(stub.BaseUrl);
         var toonily = new ToonilySource(stub.BaseUrl + "/toonily", TimeSpan.Zero);
-        var router = new SourcePageRouter(new MangaDexPageSource(mangaDex, options), new SourceRegistry([toonily], settings));
+        host.Database.Services.AddSingleton<IMangaSource>(toonily);
+        host.Database.Services.AddSingleton<SourceRegistry>();
+        host.Database.Services.AddSingleton<IChapterPageSource, SourcePageRouter>();
+        var router = host.Get<IChapterPageSource>();
 
         var chapter = (await toonily.GetChaptersAsync("solo-leveling")).Single(c => c.Number == 3.5);
         var pages = await router.GetPagesAsync(new ChapterRef(SourceKeys.Toonily, chapter.SourceChapterId, chapter.Url));

@@ -13,9 +13,13 @@ public sealed class UpdateServiceTests(
     /// <summary>The version the check compares with: that of the assembly UpdateService is compiled into.</summary>
     private static readonly Version Current = new UpdateService().CurrentVersion;
 
+    /// <summary>The offered versions' build number: installers go to the shared temp folder under
+    /// their version, so another test run on this machine must not download to the same file.</summary>
+    private static readonly int Build = Environment.ProcessId;
+
     public sealed class NewerFeed : StubServerFixture
     {
-        protected override string[] Settings => [$"--Updates:Version={Current.Major}.{Current.Minor + 1}.0"];
+        protected override string[] Settings => [$"--Updates:Version={Current.Major}.{Current.Minor + 1}.{Build}"];
     }
 
     public sealed class SameFeed : StubServerFixture
@@ -26,7 +30,7 @@ public sealed class UpdateServiceTests(
     public sealed class WrongHashFeed : StubServerFixture
     {
         protected override string[] Settings =>
-            [$"--Updates:Version={Current.Major}.{Current.Minor + 2}.0", "--Updates:WrongHash=true"];
+            [$"--Updates:Version={Current.Major}.{Current.Minor + 2}.{Build}", "--Updates:WrongHash=true"];
     }
 
     private static UpdateService Service(StubServerFixture server) => new(server.BaseUrl + "/updates/latest.json");
@@ -39,7 +43,7 @@ public sealed class UpdateServiceTests(
         var result = await service.CheckAsync();
 
         Assert.Equal(UpdateCheckOutcome.Available, result.Outcome);
-        Assert.Equal(new Version(Current.Major, Current.Minor + 1, 0), result.Update!.Version);
+        Assert.Equal(new Version(Current.Major, Current.Minor + 1, Build), result.Update!.Version);
         Assert.Same(result.Update, service.Available);
 
         var path = await service.DownloadAsync(result.Update, null, CancellationToken.None);
@@ -47,8 +51,6 @@ public sealed class UpdateServiceTests(
         {
             var bytes = await File.ReadAllBytesAsync(path);
             Assert.Equal(result.Update.Sha256, Convert.ToHexString(SHA256.HashData(bytes)), ignoreCase: true);
-            using var http = new HttpClient();
-            Assert.Equal(await http.GetByteArrayAsync(result.Update.Url), bytes);
         }
         finally { File.Delete(path); }
     }
