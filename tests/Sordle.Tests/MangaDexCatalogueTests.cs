@@ -1,3 +1,6 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Sordle.Api;
 using Sordle.Api.MangaDex;
 using Sordle.Api.MangaDex.Models;
@@ -128,6 +131,25 @@ public class MangaDexCatalogueTests(StubServerFixture stub) : IClassFixture<Stub
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, (await pages.GetPageBytesAsync(list[2]))[..4]);
 
         await Assert.ThrowsAsync<NotSupportedException>(() => pages.GetPagesAsync(new ChapterRef(SourceKeys.Toonily, "42")));
+    }
+
+    [Fact]
+    public async Task AnImageLoadReportGivesItsDurationUnderTheNameMangaDexAtHomeReads()
+    {
+        var reported = new TaskCompletionSource<JsonElement>();
+        await using var reports = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        reports.MapPost("/report", (JsonElement sample) => reported.TrySetResult(sample));
+        await reports.StartAsync();
+        using var host = new MangaDexHost(stub.BaseUrl);
+        host.Options.ReportUrl = reports.Urls.First() + "/report";
+        var pages = host.Get<MangaDexPageSource>();
+
+        var page = (await pages.GetPagesAsync(new ChapterRef(SourceKeys.MangaDex, "cd010001-0000-4000-8000-000000000001")))[0];
+        await pages.GetPageBytesAsync(page);
+
+        var sample = await reported.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(page.Url, sample.GetProperty("url").GetString());
+        Assert.Equal(JsonValueKind.Number, sample.GetProperty("duration").ValueKind);
     }
 
     [Fact]

@@ -86,7 +86,7 @@ public sealed class MangaDexPageSource : IChapterPageSource
         var cached = response is not null && response.Headers.TryGetValues("X-Cache", out var values)
             && values.Any(v => v.StartsWith("HIT", StringComparison.OrdinalIgnoreCase));
         // Fire-and-forget: the image is returned without waiting for the report.
-        _ = ReportAsync(new { url, success, bytes, durationMs = (long)duration.TotalMilliseconds, cached });
+        _ = ReportAsync(new { url, success, bytes, duration = (long)duration.TotalMilliseconds, cached });
     }
 
     private async Task ReportAsync(object payload)
