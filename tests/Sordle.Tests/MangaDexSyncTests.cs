@@ -90,6 +90,18 @@ public class MangaDexSyncTests(StubServerFixture stub) : IClassFixture<StubServe
     }
 
     [Fact]
+    public async Task DisconnectingDropsAPendingPush()
+    {
+        using var host = await SignedInAsync();
+        await host.Get<IProgressStore>().SetChaptersReadAsync(MediaSource.MangaDex, Courier, 3);
+        // What MangaDexAccountService.Disconnect does to the sync service.
+        host.Get<MangaDexSyncService>().CancelPending();
+
+        await Task.Delay(TimeSpan.FromSeconds(4)); // past the 3 s debounce
+        Assert.DoesNotContain(host.Wire.Requests, r => r.Method == "POST");
+    }
+
+    [Fact]
     public async Task FollowedFeedGivesTheNewestChaptersOfFollowedTitles()
     {
         using var host = await SignedInAsync();
