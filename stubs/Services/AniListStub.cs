@@ -12,10 +12,6 @@ public static partial class AniListStub
     /// <summary>One field of a query: its name, its argument text and its sub-fields.</summary>
     private sealed record Field(string Name, string Args, List<Field> Children);
 
-    /// <summary>A 1×1 PNG standing in for every cover and banner.</summary>
-    private static readonly byte[] Placeholder = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
-
     [GeneratedRegex("""(\w+)\s*:\s*("(?:[^"\\]|\\.)*"|\[[^\]]*\]|[^,\s]+)""")]
     private static partial Regex ArgPattern();
 
@@ -70,7 +66,7 @@ public static partial class AniListStub
             return Results.Text(new JsonObject { ["data"] = data }.ToJsonString(), "application/json");
         });
 
-        app.MapGet("/anilist/img/{file}", (string file) => Results.Bytes(Placeholder, "image/png"));
+        app.MapGet("/anilist/img/{file}", (string file) => Results.Bytes(Png.Blank, "image/png"));
     }
 
     private static IResult Error(int status, string message, JsonObject? data = null) => Results.Text(

@@ -42,7 +42,7 @@ public static class MangaDexStub
 
         app.MapGet("/data/{hash}/{file}", (string hash, string file) =>
             md.Chapters.Any(c => c.Hash == hash && c.Pages.Contains(file))
-                ? Results.Bytes(BlankPng.Bytes, "image/png")
+                ? Results.Bytes(Png.Blank, "image/png")
                 : Results.NotFound());
 
         // MangaDex@Home's image-load report (MangaDex:ReportUrl): samples are acknowledged only.

@@ -4,7 +4,6 @@
 // request. Started with --Toonily:Blocked=true, the site turns every request away with 403, as a
 // bot check would.
 using System.Globalization;
-using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -89,7 +88,7 @@ public static class ToonilyStub
             if (Find(titles, slug, chapterSlug) is not { } chapter || page < 1 || page > chapter.Pages)
                 return Results.NotFound();
             var shade = (byte)(40 * page + slug.Length);
-            return Results.Bytes(Png(shade, (byte)(255 - shade), (byte)(chapter.Pages * 50)), "image/png");
+            return Results.Bytes(Png.Of(shade, (byte)(255 - shade), (byte)(chapter.Pages * 50)), "image/png");
         });
     }
 
@@ -105,37 +104,6 @@ public static class ToonilyStub
     private static string E(string text) => WebUtility.HtmlEncode(text);
 
     private static IResult Html(StringBuilder html) => Results.Content(html.ToString(), "text/html; charset=utf-8");
-
-    /// <summary>A 1×1 RGB PNG of the given colour.</summary>
-    private static byte[] Png(byte red, byte green, byte blue)
-    {
-        using var png = new MemoryStream();
-        png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A]);
-        Chunk(png, "IHDR", [0, 0, 0, 1, 0, 0, 0, 1, 8, 2, 0, 0, 0]);
-        using var pixels = new MemoryStream();
-        using (var zlib = new ZLibStream(pixels, CompressionLevel.Optimal, leaveOpen: true))
-            zlib.Write([0, red, green, blue]);
-        Chunk(png, "IDAT", pixels.ToArray());
-        Chunk(png, "IEND", []);
-        return png.ToArray();
-    }
-
-    private static void Chunk(Stream png, string type, byte[] data)
-    {
-        byte[] body = [.. Encoding.ASCII.GetBytes(type), .. data];
-        png.Write(BigEndian((uint)data.Length));
-        png.Write(body);
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in body)
-        {
-            crc ^= b;
-            for (var k = 0; k < 8; k++)
-                crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-        }
-        png.Write(BigEndian(~crc));
-    }
-
-    private static byte[] BigEndian(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
 
     private sealed record ToonilyData(List<ToonilyTitle> Titles);
 

@@ -1,24 +1,27 @@
-// Stand-in for the MangaDex image servers' page files: one blank placeholder image.
+// Stand-in for the image hosts' files (MangaDex pages, AniList covers and banners, Toonily
+// pages): 1×1 placeholder images, built in code.
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
 
 namespace Sordle.Stubs;
 
-/// <summary>A blank 1×1 white PNG, built once in code.</summary>
-internal static class BlankPng
+/// <summary>1×1 PNG images of one colour.</summary>
+internal static class Png
 {
-    public static readonly byte[] Bytes = Build();
+    /// <summary>A white one.</summary>
+    public static readonly byte[] Blank = Of(255, 255, 255);
 
-    private static byte[] Build()
+    /// <summary>A 1×1 RGB PNG of the given colour.</summary>
+    public static byte[] Of(byte red, byte green, byte blue)
     {
         using var png = new MemoryStream();
         png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10]);
-        // Width 1, height 1, 8-bit greyscale, no interlace.
-        WriteChunk(png, "IHDR", [0, 0, 0, 1, 0, 0, 0, 1, 8, 0, 0, 0, 0]);
+        // Width 1, height 1, 8-bit RGB, no interlace.
+        WriteChunk(png, "IHDR", [0, 0, 0, 1, 0, 0, 0, 1, 8, 2, 0, 0, 0]);
         using var pixels = new MemoryStream();
         using (var zlib = new ZLibStream(pixels, CompressionLevel.Optimal, leaveOpen: true))
-            zlib.Write([0, 255]); // the row's filter byte, then one white pixel
+            zlib.Write([0, red, green, blue]); // the row's filter byte, then the pixel
         WriteChunk(png, "IDAT", pixels.ToArray());
         WriteChunk(png, "IEND", []);
         return png.ToArray();
