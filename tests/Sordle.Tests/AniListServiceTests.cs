@@ -12,25 +12,14 @@ namespace Sordle.Tests;
 /// </summary>
 public class AniListServiceTests(StubServerFixture server) : IClassFixture<StubServerFixture>
 {
-    /// <summary>Counts the requests that leave the client.</summary>
-    private sealed class CountingHandler() : DelegatingHandler(new HttpClientHandler())
-    {
-        public int Count;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Interlocked.Increment(ref Count);
-            return base.SendAsync(request, cancellationToken);
-        }
-    }
-
-    private readonly CountingHandler _requests = new();
+    /// <summary>The requests that leave the client.</summary>
+    private readonly WireLog _requests = new();
 
     /// <summary>A fresh database with the AniList services registered as the app registers them.</summary>
     private TestDatabase Open()
     {
         var db = new TestDatabase();
-        db.Services.AddSingleton(new AniListClient(new HttpClient(_requests) { BaseAddress = new Uri(server.BaseUrl + "/anilist") }));
+        db.Services.AddSingleton(new AniListClient(new HttpClient(_requests.Handler()) { BaseAddress = new Uri(server.BaseUrl + "/anilist") }));
         db.Services.AddSingleton<ContentRatings>();
         db.Services.AddSingleton<CachedAniListService>();
         return db;
