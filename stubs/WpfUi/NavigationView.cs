@@ -20,6 +20,7 @@ public class NavigationView : UserControl
 {
     private readonly Frame _frame = new() { NavigationUIVisibility = System.Windows.Navigation.NavigationUIVisibility.Hidden };
     private readonly ContentControl _paneFooter = new();
+    private readonly ScrollViewer _scroller;
     private IServiceProvider? _services;
 
     public NavigationView()
@@ -33,11 +34,11 @@ public class NavigationView : UserControl
         pane.Children.Add(footer);
         pane.Children.Add(menu);
 
-        var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _frame };
+        _scroller = new ScrollViewer { Content = _frame };
         var root = new DockPanel();
         DockPanel.SetDock(pane, Dock.Left);
         root.Children.Add(pane);
-        root.Children.Add(scroller);
+        root.Children.Add(_scroller);
         Content = root;
 
         MenuItems.CollectionChanged += (_, e) => Hook(e.NewItems);
@@ -69,11 +70,20 @@ public class NavigationView : UserControl
         if (dataContext is not null && page is FrameworkElement element)
             element.DataContext = dataContext;
 
+        // A page with a scroll viewer of its own gets a finite height so that one scrolls; the
+        // others (the reader) scroll through this one.
+        _scroller.VerticalScrollBarVisibility = page is DependencyObject node && HoldsScrollViewer(node)
+            ? ScrollBarVisibility.Disabled
+            : ScrollBarVisibility.Auto;
         _frame.Navigate(page);
         foreach (var item in MenuItems.Concat(FooterMenuItems).OfType<NavigationViewItem>())
             item.IsActive = item.TargetPageType == pageType;
         return true;
     }
+
+    private static bool HoldsScrollViewer(DependencyObject node) =>
+        LogicalTreeHelper.GetChildren(node).OfType<DependencyObject>()
+            .Any(child => child is ScrollViewer || HoldsScrollViewer(child));
 
     private void Hook(System.Collections.IList? items)
     {
