@@ -40,7 +40,9 @@ public sealed class ContentRatings
 
         string? saved = null;
         try { saved = await _settings.GetAsync(SettingsKey, cancellationToken); }
-        catch { /* fall through to the default — a read failure mustn't blank the lineup */ }
+        // A read failure mustn't blank the lineup: the default stands in for this call only, so
+        // the next call reads the saved set again.
+        catch { return Default; }
 
         // A missing value splits to nothing, which Normalize turns into Default.
         return _allowed = Normalize((saved ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries));

@@ -18,6 +18,11 @@ public class ContentRatingsTests
 
         await settings.SetAsync(ContentRatings.SettingsKey, " Erotica,SAFE,safe,bogus");
         Assert.Equal(["safe", "erotica"], await new ContentRatings(settings).GetAllowedAsync());
+
+        // A first read that fails gives the default for that call only; the next read finds the saved set.
+        var ratings = new ContentRatings(settings);
+        Assert.Equal(ContentRatings.Default, await ratings.GetAllowedAsync(new CancellationToken(canceled: true)));
+        Assert.Equal(["safe", "erotica"], await ratings.GetAllowedAsync());
     }
 
     [Fact]

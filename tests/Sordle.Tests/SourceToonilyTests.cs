@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Sordle.Api.Sources;
+using Sordle.Api.Sources.Fetching;
 using Sordle.Api.Sources.Toonily;
 using Sordle.Core.Sources;
 using Sordle.Tests.Support;
@@ -16,6 +17,16 @@ public class SourceToonilyTests(StubServerFixture stub) : IClassFixture<StubServ
         Assert.True(toonily.TryParseMangaUrl(stub.BaseUrl + "/toonily/webtoon/the-boxer/", out var id));
         Assert.Equal("the-boxer", id);
         Assert.False(toonily.TryParseMangaUrl("https://elsewhere.example/toonily/webtoon/the-boxer/", out _));
+    }
+
+    [Fact]
+    public async Task A_missing_page_is_a_404_result_not_an_error()
+    {
+        var fetcher = new HttpHtmlFetcher(SourceKeys.Toonily, "Sordle tests", TimeSpan.Zero);
+
+        var result = await fetcher.GetAsync(stub.BaseUrl + "/toonily/webtoon/no-such-title/");
+
+        Assert.Equal(404, result.StatusCode);
     }
 
     [Fact]

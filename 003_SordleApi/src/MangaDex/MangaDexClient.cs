@@ -113,7 +113,7 @@ public sealed class MangaDexClient
             {
                 // The timestamp is converted to UTC and written without an offset or fractional
                 // seconds.
-                query.Add($"publishAtSince={publishedSince.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ss}");
+                query.Add(FormattableString.Invariant($"publishAtSince={publishedSince.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ss}"));
             }
 
             var url = $"/manga/{mangaId}/feed?" + string.Join('&', query);

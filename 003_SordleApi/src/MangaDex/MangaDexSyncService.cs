@@ -348,6 +348,7 @@ public sealed class MangaDexSyncService
                     // retry budget.
                     var delay = ex.RetryAt is { } at ? at - DateTimeOffset.UtcNow : TimeSpan.FromSeconds(60);
                     await Task.Delay(delay < TimeSpan.FromSeconds(5) ? TimeSpan.FromSeconds(5) : delay);
+                    continue;
                 }
                 catch (MangaDexApiException ex) when (ex.Status == HttpStatusCode.Unauthorized)
                 {
@@ -372,8 +373,8 @@ public sealed class MangaDexSyncService
                     await Task.Delay(TimeSpan.FromSeconds(RetryDelaysSeconds[attempt]));
                 }
 
-                // Only reached after a rate-limit wait or a general failure; the success and
-                // unauthorised paths break first.
+                // Only reached after a general failure; the success and unauthorised paths break
+                // first, and a rate-limit wait goes round again.
                 attempt++;
             }
         }

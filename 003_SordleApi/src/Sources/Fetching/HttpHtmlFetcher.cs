@@ -78,7 +78,8 @@ public sealed class HttpHtmlFetcher : IHtmlFetcher
 		if (status is 403 or 429 or 503)
 			throw new SourceBlockedException(_sourceKey, status);
 
-		response.EnsureSuccessStatusCode();
+		if (status != 404)
+			response.EnsureSuccessStatusCode();
 
 		var body = await response.Content.ReadAsStringAsync(cancellationToken);
 		var finalUrl = response.RequestMessage?.RequestUri?.ToString() ?? request.RequestUri?.ToString() ?? "";
