@@ -11,6 +11,7 @@ namespace Sordle.Data;
 public sealed class ProgressStore : IProgressStore
 {
     private readonly IDbContextFactory<SordleDbContext> _factory;
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
 
     public ProgressStore(IDbContextFactory<SordleDbContext> factory)
     {
@@ -52,25 +53,32 @@ public sealed class ProgressStore : IProgressStore
         UpsertAsync(source, sourceId, p => p.ReaderMode = mode, cancellationToken);
 
     /// <summary>
-    /// Read-then-insert is not atomic: two concurrent first writes for the same title both insert,
-    /// and the unique index makes the second SaveChanges throw.
+    /// Writes take turns, so two concurrent first writes for the same title cannot both insert the row.
     /// </summary>
     private async Task UpsertAsync(MediaSource source, string sourceId, Action<TitleProgress> apply, CancellationToken cancellationToken)
     {
-        await using var db = await _factory.CreateDbContextAsync(cancellationToken);
-        var row = await db.TitleProgress.FirstOrDefaultAsync(
-            p => p.Source == source && p.SourceId == sourceId, cancellationToken);
-        if (row is null)
+        await _writeLock.WaitAsync(cancellationToken);
+        try
         {
-            row = new TitleProgress { Source = source, SourceId = sourceId };
-            db.TitleProgress.Add(row);
-        }
+            await using var db = await _factory.CreateDbContextAsync(cancellationToken);
+            var row = await db.TitleProgress.FirstOrDefaultAsync(
+                p => p.Source == source && p.SourceId == sourceId, cancellationToken);
+            if (row is null)
+            {
+                row = new TitleProgress { Source = source, SourceId = sourceId };
+                db.TitleProgress.Add(row);
+            }
 
-        // The change is applied after the row exists, so a first write creates the row with only
-        // this one field set and the rest at their defaults.
-        apply(row);
-        // Stamped on every write, including one that sets a field to the value it already had.
-        row.UpdatedAt = DateTimeOffset.UtcNow;
-        await db.SaveChangesAsync(cancellationToken);
+            // The change is applied after the row exists, so a first write creates the row with only
+            // this one field set and the rest at their defaults.
+            apply(row);
+            // Stamped on every write, including one that sets a field to the value it already had.
+            row.UpdatedAt = DateTimeOffset.UtcNow;
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
     }
 }
