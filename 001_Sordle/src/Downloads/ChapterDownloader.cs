@@ -120,8 +120,9 @@ public sealed class ChapterDownloader
             finally
             {
                 // Runs on every outcome, so the key can be queued again after a failure or cancel.
+                // Only this run's token source goes: a request queued again meanwhile keeps its own.
                 _pending.TryRemove(request.Key, out _);
-                _cancels.TryRemove(request.Key, out _);
+                if (cts is not null) _cancels.TryRemove(KeyValuePair.Create(request.Key, cts));
                 cts?.Dispose();
             }
         }

@@ -15,6 +15,8 @@ public partial class SourceLinkDialog : Window
     private readonly IMangaSource _source;
     private readonly string _title;
     private readonly bool _pasteOnly;
+    // Each search takes the next number; a reply whose search was overtaken by a newer one is dropped.
+    private int _searchGeneration;
 
     /// <param name="source">The source to search.</param>
     /// <param name="title">The seeded title, used to search with and to pre-select the best hit.</param>
@@ -73,10 +75,13 @@ public partial class SourceLinkDialog : Window
         // The old results are cleared first, so a failed search cannot leave stale hits selectable
         // with the new query.
         Results.ItemsSource = null;
+        var generation = ++_searchGeneration;
 
         try
         {
             var hits = await _source.SearchAsync(query);
+            if (generation != _searchGeneration)
+                return;
 
             // Ranked against the seeded title, best match first.
             var ranked = hits
@@ -93,7 +98,8 @@ public partial class SourceLinkDialog : Window
         }
         catch (Exception ex)
         {
-            StatusText.Text = $"{_source.DisplayName} could not be searched: {ex.Message}";
+            if (generation == _searchGeneration)
+                StatusText.Text = $"{_source.DisplayName} could not be searched: {ex.Message}";
         }
     }
 

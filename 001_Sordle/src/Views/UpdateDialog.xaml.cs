@@ -89,7 +89,8 @@ public partial class UpdateDialog : Window
         catch (Exception ex)
         {
             // Failure leaves the dialog open with Install re-enabled, so the user can retry or
-            // dismiss.
+            // dismiss; no installer runs, so closing now is not an install exit.
+            Installing = false;
             Status.Text = ex.Message;
             Status.Foreground = (System.Windows.Media.Brush)FindResource("Brush.Danger.Text");
             Progress.Visibility = Visibility.Collapsed;

@@ -195,8 +195,8 @@ public partial class AdvancedSearchPage : Page
             return;
         }
 
-        // The offset moves ahead before the fetch, so a failed page is not retried and the next
-        // press skips it.
+        // The offset moves ahead before the fetch; a failed page moves it back, so the next press
+        // asks for the same page again.
         _activeQuery.Offset += PageSize;
         // Disabled during the fetch so a second click cannot advance the offset twice.
         LoadMoreButton.IsEnabled = false;
@@ -229,9 +229,16 @@ public partial class AdvancedSearchPage : Page
             return;
         }
 
+        // A newer search (or a ratings change) replaces _activeQuery; this page then belongs to
+        // no search on screen and is dropped.
+        var query = _activeQuery;
         try
         {
-            var results = await _mangaDex.AdvancedSearchAsync(_activeQuery);
+            var results = await _mangaDex.AdvancedSearchAsync(query);
+            if (query != _activeQuery)
+            {
+                return;
+            }
             // The old results are cleared only after the new page arrives, so a failed search
             // keeps the earlier cards.
             if (!append)
@@ -254,6 +261,10 @@ public partial class AdvancedSearchPage : Page
             // Badges are applied after the whole page is added, so appended cards get list names
             // too.
             await ApplyBadgesAsync();
+            if (query != _activeQuery)
+            {
+                return;
+            }
 
             ResultsStatus.Text = _results.Count == 0
                 ? "No results — try loosening the filters."
@@ -263,11 +274,20 @@ public partial class AdvancedSearchPage : Page
             // More pages are offered only after a full page and while the next offset stays under
             // 10000; with 40 per page the last offset tried is 9960 (9960 + 40 = 10000 is not
             // below the cap).
-            var more = results.Count == PageSize && _activeQuery.Offset + PageSize < MaxOffset;
+            var more = results.Count == PageSize && query.Offset + PageSize < MaxOffset;
             LoadMoreButton.Visibility = more ? Visibility.Visible : Visibility.Collapsed;
         }
         catch (Exception)
         {
+            if (query != _activeQuery)
+            {
+                return;
+            }
+
+            if (append)
+            {
+                query.Offset -= PageSize;
+            }
             ResultsStatus.Text = "Search failed — check your connection or filters.";
             ResultsStatus.Visibility = Visibility.Visible;
         }

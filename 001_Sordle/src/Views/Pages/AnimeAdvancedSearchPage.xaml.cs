@@ -146,7 +146,7 @@ public partial class AnimeAdvancedSearchPage : Page
         LoadMoreButton.IsEnabled = false;
         await FetchPageAsync(append: true);
         // The button is re-enabled even when the fetch fails, because FetchPageAsync swallows the
-        // exception; the page number has still advanced.
+        // exception; it also moves the page number back, so the next click asks for that page again.
         LoadMoreButton.IsEnabled = true;
     }
 
@@ -164,9 +164,12 @@ public partial class AnimeAdvancedSearchPage : Page
     private async System.Threading.Tasks.Task FetchPageAsync(bool append)
     {
         if (_activeFilter is null) return;
+        // A newer search (or a ratings change) replaces _activeFilter; this page is then dropped.
+        var filter = _activeFilter;
         try
         {
-            var media = await _aniList.AdvancedSearchAsync(_activeFilter);
+            var media = await _aniList.AdvancedSearchAsync(filter);
+            if (filter != _activeFilter) return;
             // Clearing happens only after the request returns, so a failed fresh search leaves the
             // previous results on screen beside the failure message.
             if (!append) _results.Clear();
@@ -181,6 +184,7 @@ public partial class AnimeAdvancedSearchPage : Page
             // Badges are re-applied over every result, not only the new ones, since the tracked
             // set may have changed between pages.
             await ApplyBadgesAsync();
+            if (filter != _activeFilter) return;
             ResultsStatus.Text = _results.Count == 0 ? "No results — try loosening the filters." : $"{_results.Count} results loaded";
             ResultsStatus.Visibility = System.Windows.Visibility.Visible;
             // A full page of exactly PageSize items is the only signal that more may exist, so a
@@ -191,6 +195,8 @@ public partial class AnimeAdvancedSearchPage : Page
         }
         catch (System.Exception)
         {
+            if (filter != _activeFilter) return;
+            if (append) filter.Page--;
             ResultsStatus.Text = "Search failed — check your connection or filters.";
             ResultsStatus.Visibility = System.Windows.Visibility.Visible;
         }

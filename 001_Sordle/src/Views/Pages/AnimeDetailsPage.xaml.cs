@@ -56,8 +56,10 @@ public partial class AnimeDetailsPage : Page
         // The cached copy fills the page right away; LoadFullAsync repaints it later with the full
         // record.
         ApplyDetails(media);
-        // Leftover confirmation text and an open popup from the previous title are cleared here.
+        // Leftover confirmation text, an open popup and the total from the previous title are
+        // cleared here.
         Confirmation.Visibility = Visibility.Collapsed;
+        TotalBox.Text = string.Empty;
         ListPopup.IsOpen = false;
 
         _ = LoadCoverAsync(media); // Fire-and-forget
@@ -132,6 +134,10 @@ public partial class AnimeDetailsPage : Page
     /// </summary>
     private async Task LoadCoverAsync(AniMedia media)
     {
+        // The previous title's images go first, so a title without a cover, or whose cover fails,
+        // shows none.
+        CoverImage.Source = null;
+        HeroBackdropBrush.ImageSource = null;
         if (media.CoverUrl is not { } coverUrl)
         {
             return;
@@ -168,9 +174,9 @@ public partial class AnimeDetailsPage : Page
         // The store keeps chapter fields, which this page reuses to hold episodes. A fractional
         // count such as 3.5 shows as 3.
         WatchedBox.Text = progress?.ChaptersRead is { } read ? ((int)read).ToString() : string.Empty;
-        // Saved progress wins over the catalogue episode count, and an empty string is shown when
-        // neither is set.
-        TotalBox.Text = progress?.TotalChapters?.ToString() ?? (media.Episodes?.ToString() ?? string.Empty);
+        // Saved progress wins over the catalogue episode count; when neither is set the box keeps
+        // what it holds: empty, or the full record's count if that arrived first.
+        TotalBox.Text = progress?.TotalChapters?.ToString() ?? (media.Episodes?.ToString() ?? TotalBox.Text);
     }
 
     private async void Progress_LostFocus(object sender, RoutedEventArgs e)

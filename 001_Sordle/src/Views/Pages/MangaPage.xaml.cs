@@ -88,8 +88,8 @@ public partial class MangaPage : Page
         if (!_trendingLoaded)
         {
             // The flag is set before awaiting, so a second Loaded during the fetch won't start
-            // another load. A change in content ratings clears it, which refetches on the next
-            // visit.
+            // another load. A change in content ratings or a failed load clears it, which
+            // refetches on the next visit.
             _trendingLoaded = true;
             await LoadTrendingAsync();
         }
@@ -148,6 +148,7 @@ public partial class MangaPage : Page
         }
         catch (Exception)
         {
+            _trendingLoaded = false;
             ResultsStatus.Text = "Couldn't load trending titles. Check your connection.";
             ResultsStatus.Visibility = Visibility.Visible;
         }
@@ -499,6 +500,8 @@ public partial class MangaPage : Page
             // This re-stamps every result, not only the new page, because a title's list
             // membership may have changed since earlier pages were loaded.
             await ApplyBadgesAsync(_searchResults);
+            if (generation != _searchGeneration)
+                return;
 
             if (_searchResults.Count == 0)
             {
@@ -522,6 +525,9 @@ public partial class MangaPage : Page
             // replaced it.
             if (generation != _searchGeneration)
                 return; // stale result of a superseded search
+            // The failed page is asked for again by the next Load more.
+            if (append)
+                _searchOffset -= SearchPageSize;
             ResultsStatus.Text = "Search failed. Check your connection.";
             ResultsStatus.Visibility = Visibility.Visible;
         }
