@@ -90,6 +90,21 @@ public sealed class DownloadsTests(StubServerFixture stub) : IClassFixture<StubS
         Assert.NotNull(reports[^1].Error);
         Assert.False(Directory.Exists(Path.Combine(root, "Starlight Courier")));
         Assert.Empty(await host.Get<IDownloadStore>().GetForMangaAsync(Courier));
+
+        // A request that times out is a failure too, not a cancel the user made.
+        var timedOut = await Run(new ChapterDownloader(new TimingOutPages(), host.Get<IDownloadStore>(), host.Get<ISettingsStore>()),
+            [Chapter("cd010001-0000-4000-8000-000000000001", "1")]);
+        Assert.Equal(DownloadState.Failed, timedOut[^1].State);
+    }
+
+    /// <summary>A page source whose requests run out of time, as an HttpClient's timeout reports it.</summary>
+    private sealed class TimingOutPages : IChapterPageSource
+    {
+        public Task<IReadOnlyList<SourcePage>> GetPagesAsync(ChapterRef chapter, CancellationToken cancellationToken = default) =>
+            throw new TaskCanceledException("The request timed out.", new TimeoutException());
+
+        public Task<byte[]> GetPageBytesAsync(SourcePage page, CancellationToken cancellationToken = default) =>
+            throw new TaskCanceledException("The request timed out.", new TimeoutException());
     }
 
     [Fact]

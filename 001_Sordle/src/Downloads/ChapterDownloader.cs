@@ -109,7 +109,8 @@ public sealed class ChapterDownloader
 
                 await DownloadAsync(request, cts.Token);
             }
-            catch (OperationCanceledException)
+            // Only the chapter's own token makes a cancel; a request that timed out is a failure.
+            catch (OperationCanceledException) when (cts!.IsCancellationRequested)
             {
                 Report(request, DownloadState.Cancelled, 0, 0);
             }

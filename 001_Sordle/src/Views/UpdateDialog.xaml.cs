@@ -31,6 +31,9 @@ public partial class UpdateDialog : Window
             Notes.Visibility = Visibility.Collapsed;
         else
             Notes.Text = info.Notes.Trim();
+
+        // Closing the window while a download runs declines the offer, as Cancel does.
+        Closing += (_, _) => _download?.Cancel();
     }
 
     /// <summary>True once an installer is running and the app should exit.</summary>
@@ -82,9 +85,10 @@ public partial class UpdateDialog : Window
         }
         catch (OperationCanceledException)
         {
-            // A cancelled download counts as declining the offer, same as "Not now".
+            // A cancelled download counts as declining the offer, same as "Not now". A window
+            // already closed has no result to set.
             _updates.Dismissed = true;
-            DialogResult = false;
+            if (IsVisible) DialogResult = false;
         }
         catch (Exception ex)
         {

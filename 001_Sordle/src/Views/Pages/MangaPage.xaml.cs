@@ -143,14 +143,19 @@ public partial class MangaPage : Page
         {
             var manga = await _mangaDex.GetTrendingAsync();
             _trendingCards = ToCards(manga);
-            ShowTrending();
+            // A search on screen keeps its results and status; clearing the box shows the strip.
+            if (string.IsNullOrWhiteSpace(SearchBox.Text))
+                ShowTrending();
             LoadCovers(_trendingCards);
         }
         catch (Exception)
         {
             _trendingLoaded = false;
-            ResultsStatus.Text = "Couldn't load trending titles. Check your connection.";
-            ResultsStatus.Visibility = Visibility.Visible;
+            if (string.IsNullOrWhiteSpace(SearchBox.Text))
+            {
+                ResultsStatus.Text = "Couldn't load trending titles. Check your connection.";
+                ResultsStatus.Visibility = Visibility.Visible;
+            }
         }
         finally
         {
