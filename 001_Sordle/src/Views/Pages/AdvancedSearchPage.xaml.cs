@@ -288,6 +288,7 @@ public partial class AdvancedSearchPage : Page
             {
                 query.Offset -= PageSize;
             }
+
             ResultsStatus.Text = "Search failed — check your connection or filters.";
             ResultsStatus.Visibility = Visibility.Visible;
         }

@@ -59,8 +59,8 @@ public partial class AnimeDetailsPage : Page
         // Leftover confirmation text, an open popup and the total from the previous title are
         // cleared here.
         Confirmation.Visibility = Visibility.Collapsed;
-        TotalBox.Text = string.Empty;
         ListPopup.IsOpen = false;
+        TotalBox.Text = string.Empty;
 
         _ = LoadCoverAsync(media); // Fire-and-forget
         _ = LoadProgressAsync(media);
