@@ -34,7 +34,7 @@ public sealed class CachedAniListService
         var allowed = await _ratings.GetAllowedAsync(cancellationToken);
         // Adult anime is included only when the most explicit MangaDex rating is allowed;
         // "erotica" alone is not enough.
-        return allowed.Contains("pornographic");
+        return allowed.Contains(ContentRatings.Pornographic);
     }
 
     public async Task<List<AniMedia>> GetTrendingAsync(int perPage = 30, CancellationToken cancellationToken = default)

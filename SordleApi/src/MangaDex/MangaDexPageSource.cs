@@ -28,7 +28,7 @@ public sealed class MangaDexPageSource : IChapterPageSource
 
     public async Task<IReadOnlyList<SourcePage>> GetPagesAsync(ChapterRef chapter, CancellationToken cancellationToken = default)
     {
-        if (chapter.SourceKey != "mangadex")
+        if (chapter.SourceKey != SourceKeys.MangaDex)
             throw new NotSupportedException($"Not a MangaDex chapter: {chapter.SourceKey}");
 
         // The gate serializes only the spacing check, not the lookup itself, so concurrent callers
@@ -47,7 +47,7 @@ public sealed class MangaDexPageSource : IChapterPageSource
         finally { _atHomeGate.Release(); }
 
         var urls = await _mangaDex.GetChapterPagesAsync(chapter.SourceChapterId, cancellationToken);
-        return urls.Select(url => new SourcePage(url, null, "mangadex")).ToList();
+        return urls.Select(url => new SourcePage(url, null, SourceKeys.MangaDex)).ToList();
     }
 
     public async Task<byte[]> GetPageBytesAsync(SourcePage page, CancellationToken cancellationToken = default)

@@ -142,8 +142,8 @@ public partial class AdvancedSearchPage : Page
         var anyLocked = false;
         foreach (var (box, rating) in new[]
                  {
-                     (CrSafe, "safe"), (CrSuggestive, "suggestive"),
-                     (CrErotica, "erotica"), (CrPorn, "pornographic")
+                     (CrSafe, ContentRatings.Safe), (CrSuggestive, ContentRatings.Suggestive),
+                     (CrErotica, ContentRatings.Erotica), (CrPorn, ContentRatings.Pornographic)
                  })
         {
             // A locked rating is also unchecked so that BuildQuery never sends a rating the
@@ -315,10 +315,10 @@ public partial class AdvancedSearchPage : Page
         query.OrderField = sortField;
         query.OrderDescending = sortDesc;
 
-        AddIfChecked(query.ContentRatings, CrSafe, "safe");
-        AddIfChecked(query.ContentRatings, CrSuggestive, "suggestive");
-        AddIfChecked(query.ContentRatings, CrErotica, "erotica");
-        AddIfChecked(query.ContentRatings, CrPorn, "pornographic");
+        AddIfChecked(query.ContentRatings, CrSafe, ContentRatings.Safe);
+        AddIfChecked(query.ContentRatings, CrSuggestive, ContentRatings.Suggestive);
+        AddIfChecked(query.ContentRatings, CrErotica, ContentRatings.Erotica);
+        AddIfChecked(query.ContentRatings, CrPorn, ContentRatings.Pornographic);
 
         AddIfChecked(query.Statuses, StOngoing, "ongoing");
         AddIfChecked(query.Statuses, StCompleted, "completed");

@@ -271,7 +271,7 @@ public partial class MangaDetailsPage : Page
 
         // This branch runs before the CanDownload check, so a MangaDex chapter with an external
         // URL always opens in the browser instead of the reader.
-        if (row.SourceKey == "mangadex" && row.Chapter.ExternalUrl is { } external)
+        if (row.SourceKey == SourceKeys.MangaDex && row.Chapter.ExternalUrl is { } external)
         {
             // Official chapters with external hosts — open on the publisher site.
             OpenInBrowser(external);

@@ -632,7 +632,7 @@ public partial class MangaPage : Page
 
         var items = readable
             .Select(x => new ReaderChapter(
-                new ChapterRef("mangadex", x.Chapter.SourceChapterId!),
+                new ChapterRef(SourceKeys.MangaDex, x.Chapter.SourceChapterId!),
                 string.IsNullOrWhiteSpace(x.Chapter.Number) ? "Oneshot" : $"Ch. {x.Chapter.Number}",
                 x.Number))
             .ToList();
@@ -796,7 +796,7 @@ public sealed class ChapterRow : System.ComponentModel.INotifyPropertyChanged
     private bool _isSelected;
     private bool _isDownloaded;
     private string _downloadText = string.Empty;
-    public string SourceKey { get; } = "mangadex";
+    public string SourceKey { get; } = SourceKeys.MangaDex;
 
     public ChapterRow(CachedChapter chapter)
     {

@@ -219,10 +219,10 @@ public partial class SettingsPage : Page
         _loadingValues = true;
         try
         {
-            string? root = await _settings.GetAsync("downloads.root");
+            string? root = await _settings.GetAsync(ChapterDownloader.RootSettingKey);
             DownloadRootText.Text = root ?? DownloadPaths.DefaultRoot;
 
-            string? defaultMode = await _settings.GetAsync("reader.defaultMode") ?? "Paged";
+            string? defaultMode = await _settings.GetAsync(MangaReaderPage.DefaultModeSettingKey) ?? "Paged";
             // Any stored value other than "Vertical" (compared ignoring case), including a missing
             // one, selects Paged at index 0.
             DefaultModeBox.SelectedIndex = string.Equals(defaultMode, "Vertical", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
@@ -260,14 +260,14 @@ public partial class SettingsPage : Page
             return;
         }
 
-        await _settings.SetAsync("downloads.root", dialog.FolderName);
+        await _settings.SetAsync(ChapterDownloader.RootSettingKey, dialog.FolderName);
         DownloadRootText.Text = dialog.FolderName;
     }
 
     private async void ResetFolder_Click(object sender, RoutedEventArgs e)
     {
         // Storing null clears the saved root, so the default path applies from then on.
-        await _settings.SetAsync("downloads.root", null);
+        await _settings.SetAsync(ChapterDownloader.RootSettingKey, null);
         DownloadRootText.Text = DownloadPaths.DefaultRoot;
     }
 
@@ -293,7 +293,7 @@ public partial class SettingsPage : Page
         if (_loadingValues || DefaultModeBox.SelectedItem is not ComboBoxItem item)
             return;
 
-        await _settings.SetAsync("reader.defaultMode", item.Tag as string);
+        await _settings.SetAsync(MangaReaderPage.DefaultModeSettingKey, item.Tag as string);
     }
 
     private CheckBox[] RatingBoxes => [RatingSafe, RatingSuggestive, RatingErotica, RatingPornographic];
