@@ -133,9 +133,9 @@ public sealed class LibraryBackup(IListStore lists, IProgressStore progress)
             // A file without a chapters-read value leaves progress alone; otherwise it is written
             // only when larger than the stored value (missing counts as 0). With 12.5 stored, 10
             // is ignored and 14 overwrites it.
-            if (p.ChaptersRead is { } read2 && read2 > (current?.ChaptersRead ?? 0))
+            if (p.ChaptersRead is { } chaptersRead && chaptersRead > (current?.ChaptersRead ?? 0))
             {
-                await progress.SetChaptersReadAsync(p.Source, p.SourceId, read2, cancellationToken);
+                await progress.SetChaptersReadAsync(p.Source, p.SourceId, chaptersRead, cancellationToken);
                 changed = true;
             }
 

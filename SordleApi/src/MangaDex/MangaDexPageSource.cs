@@ -16,13 +16,13 @@ public sealed class MangaDexPageSource : IChapterPageSource
     private DateTimeOffset _lastAtHomeCall = DateTimeOffset.MinValue;
     // at-home has its own strict quota; space our calls
     private static readonly TimeSpan AtHomeSpacing = TimeSpan.FromSeconds(1.5);
-    private static readonly Uri ReportUrl = new("https://api.mangadex.network/report");
+    private static readonly Uri DefaultReportUrl = new("https://api.mangadex.network/report");
     private readonly Uri _reportUrl;
 
     public MangaDexPageSource(CachedMangaDexService mangaDex, MangaDexOptions options)
     {
         _mangaDex = mangaDex;
-        _reportUrl = options.ReportUrl is { } reportUrl ? new Uri(reportUrl) : ReportUrl;
+        _reportUrl = options.ReportUrl is { } reportUrl ? new Uri(reportUrl) : DefaultReportUrl;
         _images.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", options.UserAgent);
     }
 

@@ -23,7 +23,7 @@ namespace Sordle.Views.Pages;
 public partial class AnimeDetailsPage : Page
 {
     // Banners load at 1200 for the wide backdrop band; the cover stays at 512.
-    private const int PopupDecodeWidth = 512;
+    private const int CoverDecodeWidth = 512;
 
     private readonly IListStore _listStore;
     private readonly CachedAniListService _aniList;
@@ -143,7 +143,7 @@ public partial class AnimeDetailsPage : Page
             return;
         }
 
-        ImageSource? cover = await ImageCache.GetAsync(coverUrl, PopupDecodeWidth);
+        ImageSource? cover = await ImageCache.GetAsync(coverUrl, CoverDecodeWidth);
 
         // Without a banner the cover is fetched again at width 64; that image is blurred at radius
         // 34, so the low resolution doesn't show.
