@@ -6,7 +6,6 @@ using System.Text;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using Sordle.Core;
 
 namespace Sordle.Media;
 
@@ -114,12 +113,12 @@ internal static class ImageCache
     private static string PathFor(string url)
     {
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url)));
-        return System.IO.Path.Combine(CacheDir, hash + ".img");
+        return Path.Combine(CacheDir, hash + ".img");
     }
 
     private static string InitCacheDir()
     {
-        var dir = System.IO.Path.Combine(
+        var dir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sordle", "covers");
         Directory.CreateDirectory(dir);
         return dir;
@@ -129,7 +128,7 @@ internal static class ImageCache
     {
         var client = new HttpClient();
         client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent",
-            $"Sordle/0.1 (+https://github.com/; anime-manga-tracker)");
+            "Sordle/0.1 (+https://github.com/; anime-manga-tracker)");
         return client;
     }
 }

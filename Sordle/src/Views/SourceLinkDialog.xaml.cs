@@ -152,7 +152,7 @@ public partial class SourceLinkDialog : Window
         // Reached when nothing is selected and the paste is empty or not recognised by the source.
         StatusText.Text = _pasteOnly
             ? $"That does not look like a {_source.DisplayName} page URL."
-            : $"Pick a result, or paste the page URL.";
+            : "Pick a result, or paste the page URL.";
     }
 
     /// <summary>

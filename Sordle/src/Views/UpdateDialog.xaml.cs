@@ -10,14 +10,14 @@ namespace Sordle.Views;
 public partial class UpdateDialog : Window
 {
     private readonly UpdateService _updates;
-    private readonly Updates.UpdateInfo _info;
+    private readonly UpdateInfo _info;
     /// <summary>
     /// Non-null only while a download is in flight; Later_Click uses it to tell Cancel from "Not
     /// now".
     /// </summary>
     private CancellationTokenSource? _download;
 
-    public UpdateDialog(UpdateService updates, Updates.UpdateInfo info)
+    public UpdateDialog(UpdateService updates, UpdateInfo info)
     {
         _updates = updates;
         _info = info;
@@ -62,7 +62,7 @@ public partial class UpdateDialog : Window
         Progress.Visibility = Visibility.Visible;
         Status.Visibility = Visibility.Visible;
         Status.Text = "Downloading…";
-        Status.Foreground = (System.Windows.Media.Brush)FindResource("Brush.Text.Muted");
+        Status.Foreground = (Brush)FindResource("Brush.Text.Muted");
 
         _download = new CancellationTokenSource();
         try
@@ -96,7 +96,7 @@ public partial class UpdateDialog : Window
             // dismiss; no installer runs, so closing now is not an install exit.
             Installing = false;
             Status.Text = ex.Message;
-            Status.Foreground = (System.Windows.Media.Brush)FindResource("Brush.Danger.Text");
+            Status.Foreground = (Brush)FindResource("Brush.Danger.Text");
             Progress.Visibility = Visibility.Collapsed;
             InstallButton.Content = "Try again";
             InstallButton.IsEnabled = true;

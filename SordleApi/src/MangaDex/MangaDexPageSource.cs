@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text.Json;
 using Sordle.Core.Sources;
 
 namespace Sordle.Api.MangaDex;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Sordle.Core.Models;
 
 namespace Sordle.Core.Sources;
 
@@ -19,14 +20,14 @@ public interface ISourceLinkStore
     /// Returns every stored link for the title, keyed by its MangaDex id, since that id is the
     /// title identity.
     /// </summary>
-    Task<IReadOnlyList<Models.SourceLink>> GetLinksAsync(
+    Task<IReadOnlyList<SourceLink>> GetLinksAsync(
         string mangaDexId,
         CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Insert or update in one call, so callers need not check whether a link already exists.
     /// </summary>
-    Task UpsertAsync(Models.SourceLink link, CancellationToken cancellationToken = default);
+    Task UpsertAsync(SourceLink link, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Removes only the one link for this source; links to other sources for the same title stay.

@@ -7,7 +7,7 @@ namespace Sordle.Views.Pages;
 /// <summary>
 /// Connection to MangaDex: credentials, import and two-way sync.
 /// </summary>
-public partial class AccountPage : System.Windows.Controls.Page
+public partial class AccountPage : Page
 {
     private readonly MangaDexAccountService _account;
     private readonly MangaDexSyncService _sync;

@@ -128,9 +128,9 @@ public partial class AdvancedSearchPage : Page
         };
         // Each state needs three brushes named prefix plus ".Fill", ".Stroke" and ".Text" in the
         // application resources.
-        button.Background = (System.Windows.Media.Brush)Application.Current.Resources[prefix + ".Fill"];
-        button.BorderBrush = (System.Windows.Media.Brush)Application.Current.Resources[prefix + ".Stroke"];
-        button.Foreground = (System.Windows.Media.Brush)Application.Current.Resources[prefix + ".Text"];
+        button.Background = (Brush)Application.Current.Resources[prefix + ".Fill"];
+        button.BorderBrush = (Brush)Application.Current.Resources[prefix + ".Stroke"];
+        button.Foreground = (Brush)Application.Current.Resources[prefix + ".Text"];
     }
 
     /// <summary>
@@ -340,8 +340,8 @@ public partial class AdvancedSearchPage : Page
         CollectTagFilters(ThemePanel, query);
         // Only the item tagged "and" gives And; any other or missing selection gives Or.
         query.IncludedTagsMode = ((TagModeBox.SelectedItem as ComboBoxItem)?.Tag as string) == "and"
-            ? Api.MangaDex.TagsMode.And
-            : Api.MangaDex.TagsMode.Or;
+            ? TagsMode.And
+            : TagsMode.Or;
 
         return query;
     }

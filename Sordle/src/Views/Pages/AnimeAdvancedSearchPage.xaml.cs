@@ -58,12 +58,12 @@ public partial class AnimeAdvancedSearchPage : Page
         {
             _results.Clear();
             _activeFilter = null;
-            LoadMoreButton.Visibility = System.Windows.Visibility.Collapsed;
+            LoadMoreButton.Visibility = Visibility.Collapsed;
             ResultsStatus.Text = "Set your filters and press Search.";
         };
     }
 
-    private async void OnLoaded(object sender, System.Windows.RoutedEventArgs e)
+    private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         await ApplyBadgesAsync();
         // The flag is set before the request so a second Loaded during the await cannot add the
@@ -73,7 +73,7 @@ public partial class AnimeAdvancedSearchPage : Page
         try
         {
             var genres = await _aniList.GetGenresAsync();
-            var style = (System.Windows.Style)FindResource("TagToggle");
+            var style = (Style)FindResource("TagToggle");
             foreach (var genre in genres.OrderBy(g => g))
             {
                 var button = new WpfButton { Style = style, Content = genre, Tag = new TagFilter(genre) };
@@ -89,7 +89,7 @@ public partial class AnimeAdvancedSearchPage : Page
     }
 
     /// <summary>Cycles a tag chip: off → include → exclude → off.</summary>
-    private void TagToggle_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void TagToggle_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not WpfButton button || button.Tag is not TagFilter tag) return;
         // Three clicks return a chip to None, which BuildFilter skips, so a genre is never in both
@@ -111,9 +111,9 @@ public partial class AnimeAdvancedSearchPage : Page
         };
         // Each state needs .Fill, .Stroke and .Text brushes under its token in application
         // resources, e.g. Brush.Tag.Include.Fill.
-        button.Background = (System.Windows.Media.Brush)WpfApp.Current.Resources[token + ".Fill"]!;
-        button.BorderBrush = (System.Windows.Media.Brush)WpfApp.Current.Resources[token + ".Stroke"]!;
-        button.Foreground = (System.Windows.Media.Brush)WpfApp.Current.Resources[token + ".Text"]!;
+        button.Background = (Brush)WpfApp.Current.Resources[token + ".Fill"]!;
+        button.BorderBrush = (Brush)WpfApp.Current.Resources[token + ".Stroke"]!;
+        button.Foreground = (Brush)WpfApp.Current.Resources[token + ".Text"]!;
     }
 
     private void SearchBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -123,19 +123,19 @@ public partial class AnimeAdvancedSearchPage : Page
         if (e.Key == System.Windows.Input.Key.Enter) _ = SearchAsync();
     }
 
-    private async void Search_Click(object sender, System.Windows.RoutedEventArgs e) => await SearchAsync();
+    private async void Search_Click(object sender, RoutedEventArgs e) => await SearchAsync();
 
-    private async System.Threading.Tasks.Task SearchAsync()
+    private async Task SearchAsync()
     {
         _activeFilter = BuildFilter();
         _activeFilter.Page = 1;
-        LoadMoreButton.Visibility = System.Windows.Visibility.Collapsed;
+        LoadMoreButton.Visibility = Visibility.Collapsed;
         ResultsStatus.Text = "Searching…";
-        ResultsStatus.Visibility = System.Windows.Visibility.Visible;
+        ResultsStatus.Visibility = Visibility.Visible;
         await FetchPageAsync(append: false);
     }
 
-    private async void LoadMore_Click(object sender, System.Windows.RoutedEventArgs e)
+    private async void LoadMore_Click(object sender, RoutedEventArgs e)
     {
         // Nothing has been searched yet, or a rating change discarded the filter, so there is no
         // page to continue.
@@ -150,7 +150,7 @@ public partial class AnimeAdvancedSearchPage : Page
         LoadMoreButton.IsEnabled = true;
     }
 
-    private async System.Threading.Tasks.Task ApplyBadgesAsync()
+    private async Task ApplyBadgesAsync()
     {
         try
         {
@@ -158,10 +158,10 @@ public partial class AnimeAdvancedSearchPage : Page
             foreach (var card in _results)
                 card.ListName = tracked.TryGetValue(card.Id, out var name) ? name : null;
         }
-        catch (System.Exception) { }
+        catch (Exception) { }
     }
 
-    private async System.Threading.Tasks.Task FetchPageAsync(bool append)
+    private async Task FetchPageAsync(bool append)
     {
         if (_activeFilter is null) return;
         // A newer search (or a ratings change) replaces _activeFilter; this page is then dropped.
@@ -186,19 +186,19 @@ public partial class AnimeAdvancedSearchPage : Page
             await ApplyBadgesAsync();
             if (filter != _activeFilter) return;
             ResultsStatus.Text = _results.Count == 0 ? "No results — try loosening the filters." : $"{_results.Count} results loaded";
-            ResultsStatus.Visibility = System.Windows.Visibility.Visible;
+            ResultsStatus.Visibility = Visibility.Visible;
             // A full page of exactly PageSize items is the only signal that more may exist, so a
             // final page of exactly 40 still shows the button and the next click returns an empty
             // page.
             LoadMoreButton.Visibility = media.Count == PageSize
-                ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                ? Visibility.Visible : Visibility.Collapsed;
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             if (filter != _activeFilter) return;
             if (append) filter.Page--;
             ResultsStatus.Text = "Search failed — check your connection or filters.";
-            ResultsStatus.Visibility = System.Windows.Visibility.Visible;
+            ResultsStatus.Visibility = Visibility.Visible;
         }
     }
 
@@ -239,20 +239,20 @@ public partial class AnimeAdvancedSearchPage : Page
         return filter;
     }
 
-    private static void AddIfChecked(System.Collections.Generic.List<string> target, System.Windows.Controls.CheckBox box, string value)
+    private static void AddIfChecked(List<string> target, System.Windows.Controls.CheckBox box, string value)
     {
         if (box.IsChecked == true) target.Add(value);
     }
 
-    private static async System.Threading.Tasks.Task LoadCoverAsync(AnimeCard card)
+    private static async Task LoadCoverAsync(AnimeCard card)
     {
         var image = await ImageCache.GetAsync(card.CoverUrl!, 150);
         if (image is not null) card.Cover = image;
     }
 
-    private void Card_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Card_Click(object sender, RoutedEventArgs e)
     {
-        if ((sender as System.Windows.FrameworkElement)?.DataContext is not AnimeCard card) return;
+        if ((sender as FrameworkElement)?.DataContext is not AnimeCard card) return;
         // Cards without source media cannot open the details page.
         if (card.Source is null) return;
         // The details page is told which page to return to before navigation, so it must be set
@@ -261,7 +261,7 @@ public partial class AnimeAdvancedSearchPage : Page
         NavigationHelper.FindNavigationView(this)?.Navigate(typeof(AnimeDetailsPage));
     }
 
-    private void Back_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Back_Click(object sender, RoutedEventArgs e)
     {
         NavigationHelper.FindNavigationView(this)?.Navigate(typeof(AnimePage));
     }

@@ -298,8 +298,7 @@ public partial class MangaDetailsPage : Page
                 ReaderLabel(r), r.Number)).ToList();
 
             _readerPage.Open(_manga.Id, queue, index);
-            var navigationView = NavigationHelper.FindNavigationView(this);
-            navigationView?.Navigate(typeof(MangaReaderPage));
+            NavigationHelper.FindNavigationView(this)?.Navigate(typeof(MangaReaderPage));
             return;
         }
 

@@ -111,8 +111,8 @@ public partial class MangaPage : Page
     /// leave its contents free to bleed past the rounded corners.
     /// </summary>
     private void HeroClip_SizeChanged(object sender, SizeChangedEventArgs e)
-        => HeroClip.Clip = new System.Windows.Media.RectangleGeometry(
-            new System.Windows.Rect(0, 0, HeroClip.ActualWidth, HeroClip.ActualHeight), 17, 17);
+        => HeroClip.Clip = new RectangleGeometry(
+            new Rect(0, 0, HeroClip.ActualWidth, HeroClip.ActualHeight), 17, 17);
 
     private void FitHero()
     {
@@ -596,7 +596,7 @@ public partial class MangaPage : Page
     private async Task ReadNextAsync(MangaCard card)
     {
         double readUpTo;
-        IReadOnlyList<Sordle.Core.Models.CachedChapter> chapters;
+        IReadOnlyList<CachedChapter> chapters;
         try
         {
             chapters = await _mangaDex.GetChaptersAsync(card.Id, card.Title);
@@ -694,14 +694,14 @@ public partial class MangaPage : Page
     /// <summary>A placeholder standing in for a title's tile and two lines.</summary>
     private static UIElement MakeSkeleton()
     {
-        var panel = new StackPanel { Margin = new System.Windows.Thickness(0, 0, 14, 22) };
+        var panel = new StackPanel { Margin = new Thickness(0, 0, 14, 22) };
         panel.Children.Add(new Controls.SkeletonBlock());
         panel.Children.Add(new Controls.SkeletonBlock
         {
             Height = 12,
             Width = 122,
             Radius = 4,
-            Margin = new System.Windows.Thickness(0, 10, 0, 0),
+            Margin = new Thickness(0, 10, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Left
         });
         panel.Children.Add(new Controls.SkeletonBlock
@@ -709,7 +709,7 @@ public partial class MangaPage : Page
             Height = 10,
             Width = 70,
             Radius = 4,
-            Margin = new System.Windows.Thickness(0, 7, 0, 0),
+            Margin = new Thickness(0, 7, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Left
         });
         return panel;
@@ -730,16 +730,16 @@ public partial class MangaPage : Page
     /// </summary>
     private static string FormatNumber(double value)
         => value % 1 == 0
-            ? ((long)value).ToString(System.Globalization.CultureInfo.InvariantCulture)
-            : value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            ? ((long)value).ToString(CultureInfo.InvariantCulture)
+            : value.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Parsing uses the invariant culture, so "12.5" reads the same in every locale. Text that
     /// isn't a number gives null.
     /// </summary>
     private static double? ParseNumber(string? value)
-        => double.TryParse(value, System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : null;
+        => double.TryParse(value, NumberStyles.Float,
+            CultureInfo.InvariantCulture, out var n) ? n : null;
 
     private static string Relative(DateTimeOffset time)
     {
@@ -962,7 +962,7 @@ public sealed class ChapterRow : System.ComponentModel.INotifyPropertyChanged
     /// already hold the merged dictionaries when the first row is built.
     /// </summary>
     private static Brush Token(string key)
-        => (Brush)global::System.Windows.Application.Current.Resources[key];
+        => (Brush)Application.Current.Resources[key];
 
     /// <summary>
     /// Parsed with the invariant culture so "10.5" parses the same in every locale;

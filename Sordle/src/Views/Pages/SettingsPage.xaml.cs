@@ -94,8 +94,7 @@ public partial class SettingsPage : Page
 
     private async Task LoadSourcesAsync()
     {
-        IReadOnlyList<SourceSetting> settings = await _registry.GetSettingsAsync();
-        _sourceSettings = settings.ToList();
+        _sourceSettings = (await _registry.GetSettingsAsync()).ToList();
         RenderSources();
     }
 
