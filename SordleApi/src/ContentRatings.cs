@@ -74,8 +74,8 @@ public sealed class ContentRatings
         // Trimming and lower-casing first lets stored text with spaces or capitals still match
         // All; the set removes duplicates.
         var chosen = ratings.Select(r => r.Trim().ToLowerInvariant()).ToHashSet();
-        // Unknown names drop out here, and order always follows All rather than the input, so "
-        // Erotica,SAFE,safe" becomes [safe, erotica]; if nothing known survives, Default comes
+        // Unknown names drop out here, and order always follows All rather than the input, so
+        // "Erotica,SAFE,safe" becomes [safe, erotica]; if nothing known survives, Default comes
         // back instead.
         var ordered = All.Where(chosen.Contains).ToList();
         return ordered.Count > 0 ? ordered : Default;

@@ -76,7 +76,7 @@ public sealed class ListStore : IListStore
         return list;
     }
 
-    public async Task<bool> AddEntryAsync(int listId, MediaSource source, string sourceId, string title, string coverFileName, CancellationToken cancellationToken = default)
+    public async Task<bool> AddEntryAsync(int listId, MediaSource source, string sourceId, string title, string? coverFileName, CancellationToken cancellationToken = default)
     {
         await using var db = await _factory.CreateDbContextAsync(cancellationToken);
         // A title counts as a duplicate within one list by Source plus SourceId. In that case

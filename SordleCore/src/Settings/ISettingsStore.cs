@@ -7,7 +7,7 @@ public interface ISettingsStore
 {
     Task<string?> GetAsync(string key, CancellationToken cancellationToken = default);
     /// <summary>
-    /// A null value is stored as null rather than removing the key.
+    /// A null value removes the key, so GetAsync then returns null.
     /// </summary>
     Task SetAsync(string key, string? value, CancellationToken cancellationToken = default);
 }

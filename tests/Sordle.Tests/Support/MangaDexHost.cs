@@ -8,7 +8,7 @@ namespace Sordle.Tests.Support;
 
 /// <summary>
 /// The MangaDex services over a temp database, composed the way the app composes them
-/// (DESIGN §4) and pointed at the stand-in at <c>baseUrl</c> (token requests to
+/// and pointed at the stand-in at <c>baseUrl</c> (token requests to
 /// <c>{baseUrl}/auth/token</c>, image-load reports to <c>{baseUrl}/report</c>). Every request put on the wire is recorded in <see cref="Wire"/>.
 /// </summary>
 public sealed class MangaDexHost : IDisposable

@@ -72,14 +72,14 @@ public sealed class MangaCard : INotifyPropertyChanged
     /// <summary>
     /// The highest-numbered chapter this manga's reader has marked as read, or
     /// null when they have never opened one. Drives the progress bar and the
-    /// "up to" label; set where the card is built (Home / Library), from the
-    /// same <c>UserEntryState.ReadUpToChapter</c> the details page uses.
+    /// "up to" label; set where MangaPage builds the card, from the same
+    /// <c>TitleProgress.ChaptersRead</c> the details page uses.
     /// </summary>
     public double? ReadUpTo { get; set; }
 
     /// <summary>Raw number of the newest <em>available</em> chapter: the denominator for
-    /// <see cref="ReadUpTo"/>. Set by the Home enrichment alongside the bar, so the progress
-    /// filters can trust <c>Progress</c> without re-deriving it from <c>Meta</c>.</summary>
+    /// <see cref="ReadUpTo"/>. Set by MangaPage's enrichment alongside the bar, so
+    /// <c>Progress</c> can be trusted without re-deriving it from <c>Meta</c>.</summary>
     public string LatestChapter { get; set; }
 
     /// <summary>

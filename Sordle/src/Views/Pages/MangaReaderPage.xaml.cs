@@ -140,7 +140,7 @@ public partial class MangaReaderPage : Page
     /// URL — local pages skip the source's header enrichment and URL refresh (no HTTP needed).</summary>
     private static bool IsLocalFile(SourcePage page) => !page.Url.Contains("://", StringComparison.Ordinal);
 
-    /// <summary>Per-media mode if set, else the admin's default (falling back to paged).</summary>
+    /// <summary>Per-media mode if set, else the default set in Settings (falling back to paged).</summary>
     private async Task<ReaderMode> ResolveModeAsync()
     {
         var media = await _progressStore.GetAsync(MediaSource.MangaDex, _mangaId);

@@ -153,7 +153,7 @@ public partial class SettingsPage : Page
             Grid.SetColumn(toggle, 0);
             row.Children.Add(toggle);
 
-            // The first row cannot move up, and the last row cannot move down (line 155). The
+            // The first row cannot move up, and the last row cannot move down. The
             // guard in MoveSourceAsync enforces the same bounds.
             Button up = OrderButton("▲", index > 0, async () => await MoveSourceAsync(index, -1));
             Grid.SetColumn(up, 1);

@@ -21,7 +21,7 @@ public sealed class HttpHtmlFetcher : IHtmlFetcher
 		var handler = new HttpClientHandler
 		{
 			CookieContainer = _cookies,
-			// Sites serve gzip and the stdlib doesn't advertise it by default.
+			// Sites serve gzip and HttpClientHandler doesn't advertise it by default.
 			// Without this, every response arrives as compressed bytes in the string and the parser sees nothing.
 			AutomaticDecompression = DecompressionMethods.All,
 			AllowAutoRedirect = true,
@@ -73,7 +73,7 @@ public sealed class HttpHtmlFetcher : IHtmlFetcher
 		using var response = await _http.SendAsync(request, cancellationToken);
 		var status = (int)response.StatusCode;
 
-		// 403/429/503 from a novel or chapter page means this IP has been noticed.
+		// 403/429/503 from a title or chapter page means this IP has been noticed.
 		// 404 is the source saying the thing doesn't exist, which is a result, not a block.
 		if (status is 403 or 429 or 503)
 			throw new SourceBlockedException(_sourceKey, status);

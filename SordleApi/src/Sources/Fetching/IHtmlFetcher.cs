@@ -32,8 +32,7 @@ public sealed record FetchOptions(
 public sealed record FetchResult(int StatusCode, string Body, string FinalUrl);
 
 /// <summary>
-/// A source refused the request. Distinct from an HTTP error so the orchestrator can
-/// count it toward the breaker and cool the source off, instead of treating it like
+/// A source refused the request. Distinct from an HTTP error so a caller can tell a refused request from
 /// a missing resource.
 /// </summary>
 public sealed class SourceBlockedException : Exception
