@@ -27,19 +27,19 @@ public static class ToonilyStub
         {
             var words = Words(s ?? "");
             var root = Root(request);
-            var html = new StringBuilder($"<html><head><title>Search results for “{HtmlEncode(s ?? "")}” – Toonily</title></head><body><div class=\"c-tabs-item\">");
+            var html = new StringBuilder($"<html><head><title>Search results for “{WebUtility.HtmlEncode(s ?? "")}” – Toonily</title></head><body><div class=\"c-tabs-item\">");
             foreach (var title in titles.Where(t => words.All(w => t.AllTitles.Any(n => Words(n).Contains(w)))))
             {
                 html.Append($"""
                     <div class="c-tabs-item__content">
                       <div class="tab-summary">
                         <div class="post-title">
-                          <h3 class="h4"><a href="{root}webtoon/{title.Slug}/">{HtmlEncode(title.Title)}</a></h3>
+                          <h3 class="h4"><a href="{root}webtoon/{title.Slug}/">{WebUtility.HtmlEncode(title.Title)}</a></h3>
                         </div>
                         <div class="post-content">
                           <div class="post-content_item mg_alternative">
                             <div class="summary-heading"><h5>Alternative</h5></div>
-                            <div class="summary-content">{HtmlEncode(string.Join(", ", title.AltTitles))}</div>
+                            <div class="summary-content">{WebUtility.HtmlEncode(string.Join(", ", title.AltTitles))}</div>
                           </div>
                         </div>
                       </div>
@@ -55,12 +55,12 @@ public static class ToonilyStub
             if (titles.FirstOrDefault(t => t.Slug == slug) is not { } title)
                 return Results.NotFound();
             var root = Root(request);
-            var html = new StringBuilder($"<html><body><div class=\"post-title\"><h1>{HtmlEncode(title.Title)}</h1></div>"
+            var html = new StringBuilder($"<html><body><div class=\"post-title\"><h1>{WebUtility.HtmlEncode(title.Title)}</h1></div>"
                 + "<div class=\"listing-chapters_wrap\"><ul class=\"main version-chap\">");
             foreach (var chapter in title.Chapters.AsEnumerable().Reverse())
             {
                 var name = "Chapter " + chapter.Number + (chapter.Title is null ? "" : " - " + chapter.Title);
-                html.Append($"<li class=\"wp-manga-chapter    \"><a href=\"{root}webtoon/{slug}/{chapter.Slug}/\">{HtmlEncode(name)}</a>"
+                html.Append($"<li class=\"wp-manga-chapter    \"><a href=\"{root}webtoon/{slug}/{chapter.Slug}/\">{WebUtility.HtmlEncode(name)}</a>"
                     + $"<span class=\"chapter-release-date\"><i>{chapter.Date.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture)}</i></span></li>\n");
             }
             return Html(html.Append("</ul></div></body></html>"));
@@ -100,8 +100,6 @@ public static class ToonilyStub
     private static string[] Words(string text)
         => new string(text.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : ' ').ToArray())
             .Split(' ', StringSplitOptions.RemoveEmptyEntries);
-
-    private static string HtmlEncode(string text) => WebUtility.HtmlEncode(text);
 
     private static IResult Html(StringBuilder html) => Results.Content(html.ToString(), "text/html; charset=utf-8");
 

@@ -426,7 +426,8 @@ public sealed class MangaDexSyncService
         if (!fetchIfMissing)
             return [];
 
-        // The display title falls back through the caller's title, the cached series title, then the raw id.
+        // The display title falls back through the caller's title, the cached series title, then
+        // the raw id.
         return await _mangaDex.GetChaptersAsync(mangaId, title ?? existing?.Title ?? mangaId, forceRefresh: false, cancellationToken);
     }
 

@@ -32,8 +32,8 @@ public sealed record FetchOptions(
 public sealed record FetchResult(int StatusCode, string Body, string FinalUrl);
 
 /// <summary>
-/// A source refused the request. Distinct from an HTTP error so a caller can tell a refused request from
-/// a missing resource.
+/// A source refused the request. Distinct from an HTTP error so a caller can tell a
+/// refused request from a missing resource.
 /// </summary>
 public sealed class SourceBlockedException : Exception
 {
